@@ -1,0 +1,23 @@
+using System;
+using ProtoBuf;
+using MilaLia.Neutro.Resources.Protobuf;
+using MilaLia.Neutro.Tasks.Protobuf;
+
+namespace MilaLia.Neutro.Tasks.Protobuf
+{
+	[Serializable, ProtoContract(Name = @"TaskDisposeResponse")]
+	public class TaskDisposeResponse : IExtensible
+	{
+		private string _taskId;
+		[ProtoMember(1, IsRequired = true, Name = @"task_id", DataFormat = global::ProtoBuf.DataFormat.Default)]
+		public string TaskId
+		{
+			get { return _taskId; }
+			set { _taskId = value; }
+		}
+
+		private IExtension extensionObject;
+		IExtension IExtensible.GetExtensionObject(bool createIfMissing)
+		{ return Extensible.GetExtensionObject(ref extensionObject, createIfMissing); }
+	}
+}

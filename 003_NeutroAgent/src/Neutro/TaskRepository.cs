@@ -1,0 +1,19 @@
+namespace MilaLia.Neutro.Agent
+{
+	class TaskRepository
+	{
+		private static class Holder
+		{
+			internal static TaskRepository instance = new TaskRepository();
+		}
+
+		private TaskRepository ()
+		{
+		}
+
+		internal TaskRepository GetInstance(){
+			return Holder.instance;
+		}
+
+	}
+}

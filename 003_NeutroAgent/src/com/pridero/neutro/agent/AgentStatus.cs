@@ -1,0 +1,7 @@
+namespace MilaLia.Neutro.Agent
+{
+	enum AgentStatus
+	{
+		ANNOUNCING, STARTING, RUNNING, CLOSING
+	}
+}

@@ -1,0 +1,7 @@
+namespace MilaLia.Neutro.Agent
+{
+	enum DefaultTaskOperation
+	{
+		getOutput, getStatus, kill, destroy
+	}
+}

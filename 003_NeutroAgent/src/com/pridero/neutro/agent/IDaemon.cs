@@ -1,0 +1,9 @@
+namespace MilaLia.Neutro.Agent
+{
+	interface IDaemon
+	{
+		void Start();
+		void Stop();
+		void Join();
+	}
+}

@@ -1,0 +1,7 @@
+namespace MilaLia.Neutro.Agent.tests
+{
+    enum AnEnum {
+        VALUE1,
+        VALUE2
+    }
+}
