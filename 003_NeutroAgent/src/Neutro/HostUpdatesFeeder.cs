@@ -11,7 +11,7 @@ namespace MilaLia.Neutro.Agent
 
 		protected override NodeMessageType MessageType {
 			get {
-				return NodeMessageType.KEEPALIVE;
+				return NodeMessageType.HOSTUPDATE;
 			}
 		}
 

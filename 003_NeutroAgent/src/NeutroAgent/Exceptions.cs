@@ -31,4 +31,15 @@ namespace MilaLia.Neutro.Agent
     }
 
     #endregion
+
+    #region ResourcesNotAvailableException
+
+    internal class ResourcesNotAvailableException : Exception
+    {
+        internal ResourcesNotAvailableException(String message)
+            : base(message)
+        { }
+    }
+
+    #endregion
 }

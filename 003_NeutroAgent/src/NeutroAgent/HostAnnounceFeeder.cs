@@ -25,7 +25,7 @@ namespace MilaLia.Neutro.Agent
         {
             get
             {
-                return Properties.Settings.Default.ANNOUNCE_FEEDER_SLEEP_TIME_MS;
+                return Settings.Default.ANNOUNCE_FEEDER_SLEEP_TIME_MS;
             }
         }
 

@@ -28,7 +28,7 @@ namespace MilaLia.Neutro.Agent
 		{
 			Resources.Protobuf.Host host = new Resources.Protobuf.Host ();
 			host.Name = nodeMessage.HostName;
-			host.Port = (int)Properties.Settings.Default.NE_AGENT_PORT;
+			host.Port = (int)Settings.Default.NE_AGENT_PORT;
 			host.TaskSlots = (int)NodeResourceInfo.Instance.MaxTaskSlots;
 			host.BusySlots = GetBusySlots ();
 			host.Status = GetStatus (host.BusySlots);
@@ -51,7 +51,7 @@ namespace MilaLia.Neutro.Agent
 
 			return NodeResourceInfo.BuildResource (ResourceName.tasks,
                                                    ResourceType.STRING,
-                                                   ResourceMode.STATIC,
+                                                   ResourceMode.NA,
 			                       				   true,
 			                       				   taskIndxTypeList);
 		}
@@ -64,7 +64,7 @@ namespace MilaLia.Neutro.Agent
 		private HostStatus GetStatus (int busySlots)
 		{
 			if (busySlots < NodeResourceInfo.Instance.MaxTaskSlots) {
-				return HostStatus.IDLE;
+				return HostStatus.AVAILABLE;
 			}
 			return HostStatus.BUSY;
 		}

@@ -127,14 +127,14 @@ namespace MilaLia.Neutro.Agent
             MasterMessageResponse mmRes;
             switch (mmReq.RequestType)
             {
-                case RequestType.TASK_SUBMISSION:
-                    mmRes = BuildErrorResponse(ErrorType.BUSY_NODE_ERROR, errorString);
+                case RequestType.TASKSUBMISSIONREQ:
+                    mmRes = BuildErrorResponse(ErrorType.RESOURCESNOTAVAILABLE, errorString);
                     break;
-                case RequestType.TASK_OPERATION:
-                    mmRes = BuildErrorResponse(ErrorType.TASK_OPERATION_ERROR, errorString);
+                case RequestType.TASKOPERATIONREQ:
+                    mmRes = BuildErrorResponse(ErrorType.TASKOPERATIONFAILED, errorString);
                     break;
                 default:
-                    mmRes = BuildErrorResponse(ErrorType.UNAVAILABLE_NODE_ERROR, errorString);
+                    mmRes = BuildErrorResponse(ErrorType.INCOMPATIBLEREQUEST, errorString);
                     break;
             }
             return MessageToBytes(mmRes);
@@ -252,9 +252,9 @@ namespace MilaLia.Neutro.Agent
 
         private void PostActions(MasterMessageResponse mmRes)
         {
-            if (mmRes.ResponseType == ResponseType.HANDSHAKE)
+            if (mmRes.ResponseType == ResponseType.HANDSHAKERES)
             {
-                this.MessageEvent(this, new MessageEventArgs(ResponseType.HANDSHAKE));
+                this.MessageEvent(this, new MessageEventArgs(ResponseType.HANDSHAKERES));
             }
         }
 
@@ -265,13 +265,13 @@ namespace MilaLia.Neutro.Agent
             MasterMessageResponse result;
             switch (mmReq.RequestType)
             {
-                case RequestType.HANDSHAKE:
+                case RequestType.HANDSHAKEREQ:
                     MessageEvent(this, new MessageEventArgs(mmReq.RequestType));
                     result = BuildResponse(taskManager.Handshake(mmReq.HandshakeRequest));
                     break;
                 default:
                     // Agent should in announcing state
-                    result = BuildErrorResponse(ErrorType.UNAVAILABLE_NODE_ERROR, "The Agent on host (" + Utils.GetHostname() + ") is in (" + AgentStatus.ANNOUNCING + ") state");
+                    result = BuildErrorResponse(ErrorType.INCOMPATIBLEREQUEST, "The Agent on host (" + Utils.GetHostname() + ") is in (" + AgentStatus.ANNOUNCING + ") state");
                     break;
             }
             return result;
@@ -282,18 +282,18 @@ namespace MilaLia.Neutro.Agent
             MasterMessageResponse result;
             switch (mmReq.RequestType)
             {
-                case RequestType.TASK_SUBMISSION:                    
+                case RequestType.TASKSUBMISSIONREQ:                    
                     result = BuildResponse(taskManager.Submit(mmReq.TaskSubmissionRequest));
                     break;
-                case RequestType.TASK_OPERATION:
+                case RequestType.TASKOPERATIONREQ:
                     result = BuildResponse(taskManager.Exec(mmReq.TaskOperationRequest));
                     break;
-                case RequestType.TASK_DISPOSE:
+                case RequestType.TASKDISPOSEREQ:
                     result = BuildResponse(taskManager.Dispose(mmReq.TaskDisposeRequest));
                     break;
                 default:
                     // Agent should in running state
-                    result = BuildErrorResponse(ErrorType.UNAVAILABLE_NODE_ERROR, "The Agent on host (" + Utils.GetHostname() + ") is in (" + AgentStatus.RUNNING + ") state");
+                    result = BuildErrorResponse(ErrorType.INCOMPATIBLEREQUEST, "The Agent on host (" + Utils.GetHostname() + ") is in (" + AgentStatus.RUNNING + ") state");
                     break;
             }
             return result;
@@ -301,7 +301,7 @@ namespace MilaLia.Neutro.Agent
         
         private MasterMessageResponse ManageMessageTransitionStates(MasterMessageRequest mmReq)
         {            
-            return BuildErrorResponse(ErrorType.UNAVAILABLE_NODE_ERROR, "The Agent on host (" + Utils.GetHostname() + ") is in (" + Agent.SharedInstance.Status + ") state");            
+            return BuildErrorResponse(ErrorType.INCOMPATIBLEREQUEST, "The Agent on host (" + Utils.GetHostname() + ") is in (" + Agent.SharedInstance.Status + ") state");            
         }
 
         #endregion
@@ -312,41 +312,41 @@ namespace MilaLia.Neutro.Agent
             ErrorType errType;
             if (exc is InvalidTaskException)
             {
-                errType = ErrorType.TASK_IDENTIFIER_ERROR;
+                errType = ErrorType.TASKINSTANCENOTFOUND;
             }
             else if (exc is InvalidTaskOperationException)
             {
-                errType = ErrorType.TASK_OPERATION_ERROR;
+                errType = ErrorType.TASKOPERATIONFAILED;
             }
             else if (exc is ResourcesNotAvailableException)
             {
-                errType = ErrorType.RESOURCES_NOT_AVAILABLE_ERROR;
+                errType = ErrorType.RESOURCESNOTAVAILABLE;
             }
             else
             {
-                errType = ErrorType.GENERIC_NODE_ERROR;
+                errType = ErrorType.EXCEPTION;
             }
             return BuildErrorResponse(errType, exc.Message);
         }
 
         private MasterMessageResponse BuildResponse(TaskOperationResponse taskOperationResponse)
         {
-            return new MasterMessageResponse() { ResponseType = ResponseType.TASK_OPERATION, TaskOperationResponse = taskOperationResponse };
+            return new MasterMessageResponse() { ResponseType = ResponseType.TASKOPERATIONRES, TaskOperationResponse = taskOperationResponse };
         }
 
         private MasterMessageResponse BuildResponse(TaskDisposeResponse taskDisposeResponse)
         {
-            return new MasterMessageResponse() { ResponseType = ResponseType.TASK_DISPOSE, TaskDisposeResponse = taskDisposeResponse };
+            return new MasterMessageResponse() { ResponseType = ResponseType.TASKDISPOSERES, TaskDisposeResponse = taskDisposeResponse };
         }
 
         private MasterMessageResponse BuildResponse(TaskSubmissionResponse taskSubmissionResponse)
         {
-            return new MasterMessageResponse() { ResponseType = ResponseType.TASK_SUBMISSION, TaskSubmissionResponse = taskSubmissionResponse };
+            return new MasterMessageResponse() { ResponseType = ResponseType.TASKSUBMISSIONRES, TaskSubmissionResponse = taskSubmissionResponse };
         }
 
         private MasterMessageResponse BuildResponse(HandshakeResponse handshakeResponse)
         {
-            return new MasterMessageResponse() { ResponseType = ResponseType.HANDSHAKE, HandshakeResponse = handshakeResponse };
+            return new MasterMessageResponse() { ResponseType = ResponseType.HANDSHAKERES, HandshakeResponse = handshakeResponse };
         }
 
         private Byte[] MessageToBytes(MasterMessageResponse mmRes)

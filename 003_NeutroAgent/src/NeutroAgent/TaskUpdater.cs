@@ -6,7 +6,6 @@ using System.Threading;
 using MilaLia.Neutro.Resources.Protobuf;
 using MilaLia.Neutro.Tasks.Protobuf;
 using MilaLia.Neutro.Utils.Protobuf;
-using MilaLia.Neutro.Agent_;
 using ProtoBuf;
 
 using ZMQ;

@@ -8,7 +8,6 @@ using MilaLia.Neutro.Resources.Protobuf;
 using ProtoBuf;
 using System.IO;
 using MilaLia.Neutro.Tasks.Protobuf;
-using MilaLia.Neutro.Agent_;
 
 namespace MilaLia.Neutro.Agent
 {
@@ -40,7 +39,7 @@ namespace MilaLia.Neutro.Agent
         // Sleep time in milliseconds
         protected override int SleepTime { get { return 1000; } }
 
-        protected override NodeMessageType MessageType { get { return NodeMessageType.TASK_UPDATE; } }
+        protected override NodeMessageType MessageType { get { return NodeMessageType.TASKSUPDATE; } }
 
         public override void Stop()
         {

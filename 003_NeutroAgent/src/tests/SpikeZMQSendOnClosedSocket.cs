@@ -20,7 +20,7 @@ namespace MilaLia.Neutro.Agent.tests
 		{
 			using (ZMQ.Context context = new ZMQ.Context (1)) {
 				using (ZMQ.Socket rep = context.Socket(ZMQ.SocketType.REQ)) {
-					string repAddress = "tcp://192.168.1.34:5600";
+					string repAddress = args.Length >= 1 ? args [0] : "tcp://192.168.1.34:5600";
 
 					rep.Connect(repAddress);
 

@@ -15,7 +15,7 @@ namespace MilaLia.Neutro.Agent.Node
         {
             get
             {
-                return ((uint)Properties.Settings.Default.NUM_TASK_SLOTS);
+                return ((uint)Settings.Default.NUM_TASK_SLOTS);
             }
         }
         private List<Resource> staticResourcesList;
@@ -39,11 +39,11 @@ namespace MilaLia.Neutro.Agent.Node
         private NodeResourceInfo()
         {
             string resourcesFilePath;
-            resourcesFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\resources-conf.ini";
+            resourcesFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "resources-conf.ini");
             this.resourceFile = new ResourceFile(resourcesFilePath);
 
             string tagsFilePath;
-            tagsFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\tags-conf.ini";
+            tagsFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tags-conf.ini");
             this.tagFile = new TagFile(tagsFilePath);
 
             this.staticResourcesList = new List<Resource>();
@@ -129,59 +129,59 @@ namespace MilaLia.Neutro.Agent.Node
         {
             List<string> resList = new List<string>();
             resList.AddRange(resourceFile.GetResourceTags("APPLICATIONS", NodeInfo.GetApplications()));
-            return BuildResource(ResourceName.apps, ResourceType.STRING, ResourceMode.STATIC, false, resList);
+            return BuildResource(ResourceName.apps, ResourceType.STRING, ResourceMode.NA, false, resList);
         }
 
         private Resource GetCPUName()
         {
             List<string> resList = new List<string>();
             resList.AddRange(resourceFile.GetResourceTags("CPU", NodeInfo.GetCPUName()));
-            return BuildResource(ResourceName.arch, ResourceType.STRING, ResourceMode.STATIC, false, resList);
+            return BuildResource(ResourceName.arch, ResourceType.STRING, ResourceMode.NA, false, resList);
         }
 
         private Resource GetCPUclock()
         {
-            return BuildResource("CPU_CLOCK", ResourceType.INT, ResourceMode.STATIC, false, NodeInfo.GetCPUclock());
+            return BuildResource("CPU_CLOCK", ResourceType.INT, ResourceMode.NA, false, NodeInfo.GetCPUclock());
         }
 
         private Resource GetCPUcores()
         {
-            return BuildResource(ResourceName.ncores, ResourceType.INT, ResourceMode.STATIC, false, NodeInfo.GetCPUcores());
+            return BuildResource(ResourceName.ncores, ResourceType.INT, ResourceMode.NA, false, NodeInfo.GetCPUcores());
         }
 
         private Resource GetCPUnum()
         {
-            return BuildResource(ResourceName.ncpus, ResourceType.INT, ResourceMode.STATIC, false, NodeInfo.GetCPUnum());
+            return BuildResource(ResourceName.ncpus, ResourceType.INT, ResourceMode.NA, false, NodeInfo.GetCPUnum());
         }
 
         private Resource GetCPUload()
         {
-            return BuildResource(ResourceName.cpu_load, ResourceType.INT, ResourceMode.DYNAMIC, true, NodeInfo.GetCPUload());
+            return BuildResource(ResourceName.cpu_load, ResourceType.INT, ResourceMode.INC, true, NodeInfo.GetCPUload());
         }
 
         private Resource GetTotalRAM()
         {
-            return BuildResource(ResourceName.mem_total, ResourceType.INT, ResourceMode.STATIC, false, NodeInfo.GetTotalRAM());
+            return BuildResource(ResourceName.mem_total, ResourceType.INT, ResourceMode.NA, false, NodeInfo.GetTotalRAM());
         }
 
         private Resource GetAvailableRAM()
         {
-            return BuildResource(ResourceName.mem_avail, ResourceType.INT, ResourceMode.DYNAMIC_LESSER_BETTER, true, NodeInfo.GetAvailableRAM());
+            return BuildResource(ResourceName.mem_avail, ResourceType.INT, ResourceMode.DEC, true, NodeInfo.GetAvailableRAM());
         }
 
         private Resource GetTotalSWP()
         {
-            return BuildResource(ResourceName.swp_total, ResourceType.INT, ResourceMode.STATIC, false, NodeInfo.GetTotalSWP());
+            return BuildResource(ResourceName.swp_total, ResourceType.INT, ResourceMode.NA, false, NodeInfo.GetTotalSWP());
         }
 
         private Resource GetAvailableSWP()
         {
-            return BuildResource(ResourceName.swp_avail, ResourceType.INT, ResourceMode.STATIC, false, NodeInfo.GetAvailableSWP());
+            return BuildResource(ResourceName.swp_avail, ResourceType.INT, ResourceMode.NA, false, NodeInfo.GetAvailableSWP());
         }
 
         private Resource GetPageFile()
         {
-            return BuildResource("PAGING_FILE", ResourceType.INT, ResourceMode.DYNAMIC, true, NodeInfo.GetPageFile());
+            return BuildResource("PAGING_FILE", ResourceType.INT, ResourceMode.INC, true, NodeInfo.GetPageFile());
         }
 
         private ICollection<Resource> GetUserSessionResources()
@@ -189,9 +189,9 @@ namespace MilaLia.Neutro.Agent.Node
             ICollection<Resource> resources = new List<Resource>();
 
             List<WinSession> winLogonSrvInfoList = NodeInfo.GetWinSessions();
-            resources.Add(BuildResource(ResourceName.logged_users, ResourceType.INT, ResourceMode.STATIC, false, winLogonSrvInfoList.Count.ToString()));
+            resources.Add(BuildResource(ResourceName.logged_users, ResourceType.INT, ResourceMode.NA, false, winLogonSrvInfoList.Count.ToString()));
             resources.Add(BuildResource(ResourceName.sessions,
-                ResourceType.STRING, ResourceMode.STATIC, true,
+                ResourceType.STRING, ResourceMode.NA, true,
                 winLogonSrvInfoList.ConvertAll<string>((WinSession session) => { return session.ToString(); })));
 
             return resources;
@@ -201,29 +201,29 @@ namespace MilaLia.Neutro.Agent.Node
         {
             List<Resource> vmResources = new List<Resource>();
             string[] vmInfo = NodeInfo.GetVirtualizationInfo();
-            vmResources.Add(BuildResource(ResourceName.is_vm, ResourceType.BOOL, ResourceMode.STATIC, false, vmInfo[0]));
+            vmResources.Add(BuildResource(ResourceName.is_vm, ResourceType.BOOL, ResourceMode.NA, false, vmInfo[0]));
             if (!String.IsNullOrWhiteSpace(vmInfo[1]))
             {
-                vmResources.Add(BuildResource("hypervisor", ResourceType.STRING, ResourceMode.STATIC, false, vmInfo[1]));
+                vmResources.Add(BuildResource("hypervisor", ResourceType.STRING, ResourceMode.NA, false, vmInfo[1]));
             }
             return vmResources;
         }
 
         private Resource GetBitness()
         {
-            return BuildResource(ResourceName.cpu_bit, ResourceType.STRING, ResourceMode.STATIC, false, NodeInfo.GetBitness());
+            return BuildResource(ResourceName.cpu_bit, ResourceType.STRING, ResourceMode.NA, false, NodeInfo.GetBitness());
         }
 
         private Resource GetOS()
         {
             List<string> resList = new List<string>();
             resList.AddRange(resourceFile.GetResourceTags("OS", NodeInfo.GetOS()));
-            return BuildResource(ResourceName.os, ResourceType.STRING, ResourceMode.STATIC, false, resList);
+            return BuildResource(ResourceName.os, ResourceType.STRING, ResourceMode.NA, false, resList);
         }
 
         private Resource GetAgentVersion()
         {
-            return BuildResource(ResourceName.agent_ver, ResourceType.STRING, ResourceMode.STATIC, false, Assembly.GetEntryAssembly().GetName().Version.ToString());
+            return BuildResource(ResourceName.agent_ver, ResourceType.STRING, ResourceMode.NA, false, Assembly.GetExecutingAssembly().GetName().Version.ToString());
         }
 
         private List<Resource> GetVideoController()
@@ -241,7 +241,7 @@ namespace MilaLia.Neutro.Agent.Node
                     {
                         if (!gpuMap.ContainsKey(resTag))
                         {
-                            resMem = BuildResource(resTag + ".mem", ResourceType.STRING, ResourceMode.STATIC, false, vce.GetMem().ToString());
+                            resMem = BuildResource(resTag + ".mem", ResourceType.STRING, ResourceMode.NA, false, vce.GetMem().ToString());
                             gpuMap.Add(resTag, new VideoControllerInfo(1, resMem));
                         }
                         else
@@ -260,17 +260,17 @@ namespace MilaLia.Neutro.Agent.Node
                 resList.Add(keyValue.Value.getResourceMem());
                 if (keyValue.Value.getCounter() > 1)
                 {
-                    resList.Add(BuildResource(keyValue.Key + "num", ResourceType.INT, ResourceMode.STATIC, false, keyValue.Value.getCounter().ToString()));
+                    resList.Add(BuildResource(keyValue.Key + "num", ResourceType.INT, ResourceMode.NA, false, keyValue.Value.getCounter().ToString()));
                 }
             }
 
-            resList.Add(BuildResource(ResourceName.gpu, ResourceType.STRING, ResourceMode.STATIC, false, resNames));
+            resList.Add(BuildResource(ResourceName.gpu, ResourceType.STRING, ResourceMode.NA, false, resNames));
             return resList;
         }
 
         private Resource GetTags()
         {
-            return BuildResource(ResourceName.tags, ResourceType.STRING, ResourceMode.STATIC, false, tagFile.GetTags());
+            return BuildResource(ResourceName.tags, ResourceType.STRING, ResourceMode.NA, false, tagFile.GetTags());
         }
 
         private class VideoControllerInfo

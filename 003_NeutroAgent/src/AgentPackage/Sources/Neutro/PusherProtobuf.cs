@@ -62,7 +62,7 @@ namespace MilaLia.Neutro.Agent
 
 		private byte[] BuildMessage(string prefix, long timestamp){
 			NodeMessage message = new NodeMessage ();
-			message.MessageType = NodeMessageType.KEEPALIVE;
+			message.MessageType = NodeMessageType.HOSTUPDATE;
 			message.Timestamp = timestamp;
 
 			Host host = new Host ();
@@ -209,6 +209,9 @@ namespace MilaLia.Neutro.Agent
 			int numThreads = 1;
 			int sleepTime = 1000;
 
+			if (args.Length >= 1) {
+				endpoints = args [0].Split (',');
+			}
 			if (args.Length >= 2) {
 				endpoints [1] = args [1];
 			}
@@ -251,7 +254,7 @@ namespace MilaLia.Neutro.Agent
 				Console.WriteLine ("Hit return to start the Server threads");
 				Console.ReadLine ();
 
-				PullerProtobuf server = new PullerProtobuf (context, 1);
+				PullerProtobuf server = new PullerProtobuf (context, 1, endpoints);
 				server.Join ();
 
 				// wait for finishing delivery of all messages

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading;
-using MilaLia.Neutro.Common.Configuration;
-using MilaLia.Neutro.Common.Utility;
 using System.Diagnostics;
 using System.IO;
 

@@ -1,6 +1,5 @@
 using System;
 using MilaLia.Neutro.Master.Protobuf;
-using MilaLia.Neutro.Agent.Protobuf;
 using NLog;
 
 using MilaLia.Neutro.Agent;
@@ -50,14 +49,14 @@ namespace MilaLia.Neutro.Agent
                 switch (Status)
                 {
                     case AgentStatus.ANNOUNCING:
-                        if (eventArgs.IsRequest && eventArgs.RequestType == RequestType.ANNOUNCE)
+                        if (eventArgs.IsRequest && eventArgs.RequestType == RequestType.HANDSHAKEREQ)
                         {
                             Status = AgentStatus.STARTING;
                         }
                         break;
                     
                     case AgentStatus.STARTING:
-                        if (eventArgs.IsResponse && eventArgs.ResponseType == ResponseType.ANNOUNCE_BACK)
+                        if (eventArgs.IsResponse && eventArgs.ResponseType == ResponseType.HANDSHAKERES)
                         {
                             Status = AgentStatus.RUNNING;
                         }

@@ -1,0 +1,226 @@
+/*
+ * Stand-in for wtsapi32.dll: only the functions the Neutro code calls through
+ * P/Invoke, for Mono on Linux (each program's .config maps wtsapi32.dll to this
+ * libwtsapi32.so with a dllmap):
+ *   WTSEnumerateSessions(A), WTSQuerySessionInformation(A), WTSFreeMemory,
+ *   WTSOpenServer(A), WTSCloseServer
+ * called by 001_components/src/components/DiscoveryNode/node/WinSessionsInfo.cs
+ * (and the test program .../agent/tests/SessionsInfo.cs). Without a CharSet
+ * Mono looks the functions up with their ANSI "A" names too: both are exported.
+ *
+ * The sessions are the logins of this machine: the USER_PROCESS records of
+ * utmp (getutxent) whose login process is still alive. A session's id is the
+ * place of its record in utmp (a record keeps its place while the login lasts),
+ * its station name is the record's terminal line (pts/0, tty1, ...), and its
+ * state WTSActive. WTSQuerySessionInformation answers WTSUserName (the user of
+ * the record), WTSDomainName (this host's name), WTSSessionId, WTSWinStationName
+ * and WTSConnectState; other classes are not supported (FALSE).
+ * Only the local server is known. Errors: Mono returns errno, as set by the
+ * called function, from Marshal.GetLastWin32Error(), so errno is set to the
+ * Windows error number.
+ */
+#define _GNU_SOURCE
+#include <errno.h>
+#include <pthread.h>
+#include <signal.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+#include <strings.h>
+#include <unistd.h>
+#include <utmpx.h>
+
+typedef int BOOL;
+typedef void *HANDLE;
+
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_NOT_ENOUGH_MEMORY 8
+#define ERROR_NOT_SUPPORTED 50
+#define ERROR_BAD_NETPATH 53
+#define ERROR_INVALID_PARAMETER 87
+#define ERROR_CTX_WINSTATION_NOT_FOUND 7022
+
+enum { WTSActive = 0 };
+enum { WTSSessionId = 4, WTSUserName = 5, WTSWinStationName = 6, WTSDomainName = 7, WTSConnectState = 8 };
+
+typedef struct {
+    int SessionId;
+    char *pWinStationName;
+    int State;
+} WTS_SESSION_INFOA;
+
+struct session {
+    int id;
+    char line[sizeof ((struct utmpx *)0)->ut_line + 1];
+    char user[sizeof ((struct utmpx *)0)->ut_user + 1];
+};
+
+static pthread_mutex_t utmp_lock = PTHREAD_MUTEX_INITIALIZER;   /* getutxent is not reentrant */
+static char local_server;               /* what WTSOpenServer gives for this machine */
+
+static int is_server(HANDLE h)
+{
+    return h == NULL || h == (HANDLE)&local_server;
+}
+
+/* A login: a USER_PROCESS record whose process is still there. */
+static int is_login(const struct utmpx *u)
+{
+    return u->ut_type == USER_PROCESS && u->ut_user[0] &&
+           (u->ut_pid <= 0 || kill(u->ut_pid, 0) == 0 || errno != ESRCH);
+}
+
+static void copy_field(char *to, const char *from, size_t size)
+{
+    size_t n = strnlen(from, size);
+    memcpy(to, from, n);
+    to[n] = 0;
+}
+
+/* The sessions, or with id >= 0 only that one; returns their number, or -1. */
+static int read_sessions(int id, struct session **out)
+{
+    struct utmpx *u;
+    struct session *s = NULL, *t;
+    int n = 0, place = 0;
+    pthread_mutex_lock(&utmp_lock);
+    setutxent();
+    for (; (u = getutxent()); place++) {
+        if ((id >= 0 && place != id) || !is_login(u)) continue;
+        if (!(t = realloc(s, (n + 1) * sizeof *s))) {
+            free(s);
+            n = -1;
+            s = NULL;
+            break;
+        }
+        s = t;
+        s[n].id = place;
+        copy_field(s[n].line, u->ut_line, sizeof u->ut_line);
+        copy_field(s[n].user, u->ut_user, sizeof u->ut_user);
+        n++;
+    }
+    endutxent();
+    pthread_mutex_unlock(&utmp_lock);
+    *out = s;
+    return n;
+}
+
+BOOL WTSEnumerateSessionsA(HANDLE hServer, uint32_t Reserved, uint32_t Version,
+                           WTS_SESSION_INFOA **ppSessionInfo, uint32_t *pCount)
+{
+    struct session *s;
+    WTS_SESSION_INFOA *info;
+    size_t size;
+    char *text;
+    int n, i;
+
+    if (!ppSessionInfo || !pCount || Reserved != 0 || Version != 1) {
+        errno = ERROR_INVALID_PARAMETER;
+        return 0;
+    }
+    *ppSessionInfo = NULL;
+    *pCount = 0;
+    if (!is_server(hServer)) {
+        errno = ERROR_INVALID_HANDLE;
+        return 0;
+    }
+    if ((n = read_sessions(-1, &s)) < 0) {
+        errno = ERROR_NOT_ENOUGH_MEMORY;
+        return 0;
+    }
+    /* one block, freed by WTSFreeMemory: the array, then the names */
+    size = (size_t)n * sizeof *info + 1;
+    for (i = 0; i < n; i++) size += strlen(s[i].line) + 1;
+    if (!(info = malloc(size))) {
+        free(s);
+        errno = ERROR_NOT_ENOUGH_MEMORY;
+        return 0;
+    }
+    text = (char *)(info + n);
+    for (i = 0; i < n; i++) {
+        info[i].SessionId = s[i].id;
+        info[i].pWinStationName = strcpy(text, s[i].line);
+        info[i].State = WTSActive;
+        text += strlen(text) + 1;
+    }
+    free(s);
+    *ppSessionInfo = info;
+    *pCount = (uint32_t)n;
+    errno = 0;
+    return 1;
+}
+
+BOOL WTSEnumerateSessions(HANDLE, uint32_t, uint32_t, WTS_SESSION_INFOA **, uint32_t *)
+    __attribute__((alias("WTSEnumerateSessionsA")));
+
+BOOL WTSQuerySessionInformationA(HANDLE hServer, int SessionId, int WTSInfoClass,
+                                 char **ppBuffer, uint32_t *pBytesReturned)
+{
+    struct session *s = NULL;
+    char host[256];
+    const char *text = NULL;
+    void *buf;
+    size_t size;
+    int value = 0, err = 0;
+
+    if (!ppBuffer || !pBytesReturned) {
+        errno = ERROR_INVALID_PARAMETER;
+        return 0;
+    }
+    *ppBuffer = NULL;
+    *pBytesReturned = 0;
+    if (!is_server(hServer)) err = ERROR_INVALID_HANDLE;
+    else if (SessionId < 0 || read_sessions(SessionId, &s) <= 0) err = ERROR_CTX_WINSTATION_NOT_FOUND;
+    else switch (WTSInfoClass) {
+    case WTSUserName: text = s->user; break;
+    case WTSWinStationName: text = s->line; break;
+    case WTSDomainName:
+        if (gethostname(host, sizeof host) < 0) host[0] = 0;
+        host[sizeof host - 1] = 0;
+        text = host;
+        break;
+    case WTSSessionId: value = s->id; break;
+    case WTSConnectState: value = WTSActive; break;
+    default: err = ERROR_NOT_SUPPORTED; break;
+    }
+    if (!err) {
+        size = text ? strlen(text) + 1 : sizeof value;
+        if (!(buf = malloc(size))) err = ERROR_NOT_ENOUGH_MEMORY;
+        else {
+            memcpy(buf, text ? (const void *)text : (const void *)&value, size);
+            *ppBuffer = buf;
+            *pBytesReturned = (uint32_t)size;
+        }
+    }
+    free(s);
+    errno = err;
+    return err == 0;
+}
+
+BOOL WTSQuerySessionInformation(HANDLE, int, int, char **, uint32_t *)
+    __attribute__((alias("WTSQuerySessionInformationA")));
+
+void WTSFreeMemory(void *pMemory)
+{
+    free(pMemory);
+}
+
+/* Only this machine: no name, ".", "localhost" or this host's name. */
+HANDLE WTSOpenServerA(const char *pServerName)
+{
+    char host[256];
+    if (!pServerName || !pServerName[0] || !strcmp(pServerName, ".") || !strcasecmp(pServerName, "localhost") ||
+        (gethostname(host, sizeof host) == 0 && (host[sizeof host - 1] = 0, !strcasecmp(pServerName, host)))) {
+        errno = 0;
+        return &local_server;
+    }
+    errno = ERROR_BAD_NETPATH;
+    return NULL;
+}
+
+HANDLE WTSOpenServer(const char *) __attribute__((alias("WTSOpenServerA")));
+
+void WTSCloseServer(HANDLE hServer)
+{
+    (void)hServer;
+}
