@@ -231,10 +231,10 @@ namespace MilaLia.Neutro.Tests
         public void BusyWorkersAnswerTheBusyErrorAtOnce()
         {
             Handshake();
-            Submit(taskId, "sleep 30", new Operation { Name = "slow", Action = "sleep 10" });
+            Submit(taskId, "sleep 30", new Operation { Name = "slow", Action = "sleep 15" });
             List<Thread> slowOperations = Enumerable.Range(0, 4).Select(i => new Thread(() => Exec(taskId, "slow"))).ToList();
             slowOperations.ForEach(t => t.Start());
-            Thread.Sleep(1000);
+            Thread.Sleep(4000);
 
             DateTime start = DateTime.Now;
             MasterMessageResponse busy = Exec(taskId, "getStatus");
