@@ -117,11 +117,12 @@ namespace MilaLia.Neutro.Tests
         {
             string tagsPath = Path.Combine(Programs.BinDir, "tags-conf.ini");
             string original = File.ReadAllText(tagsPath);
+            DateTime changed = File.GetLastWriteTime(tagsPath).AddMinutes(1);
             NodeResourceInfo.Instance.GetResources();
             try
             {
                 File.WriteAllText(tagsPath, "[TAGS]\ntags=changed\n");
-                File.SetLastWriteTime(tagsPath, DateTime.Now.AddMinutes(1));
+                File.SetLastWriteTime(tagsPath, changed);
 
                 Resource tags = NodeResourceInfo.Instance.GetResources().Single(r => r.Name == "tags");
 
@@ -130,7 +131,7 @@ namespace MilaLia.Neutro.Tests
             finally
             {
                 File.WriteAllText(tagsPath, original);
-                File.SetLastWriteTime(tagsPath, DateTime.Now.AddMinutes(2));
+                File.SetLastWriteTime(tagsPath, changed.AddMinutes(1));
             }
         }
 

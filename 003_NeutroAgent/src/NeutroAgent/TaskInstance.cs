@@ -189,22 +189,31 @@ namespace MilaLia.Neutro.Agent
                 throw new InvalidTaskOperationException(Id, Type, toReq.OperationName);
             }
 
-            string scriptPath = Path.Combine(TmpDirPath, operation.Name + "_" + AgentConstants.TASK_SCRIPT_ACTION_FILE);
-            string wrapperPath = Path.Combine(TmpDirPath, operation.Name + "_" + AgentConstants.TASK_WRAPPER_SCRIPT_FILE);
+            // Scripts of their own, as the same operation may run several times at once
+            string scriptsPrefix = Path.Combine(TmpDirPath, operation.Name + "_" + Guid.NewGuid().ToString("N") + "_");
+            string scriptPath = scriptsPrefix + AgentConstants.TASK_SCRIPT_ACTION_FILE;
+            string wrapperPath = scriptsPrefix + AgentConstants.TASK_WRAPPER_SCRIPT_FILE;
             new OperationBat(scriptPath, operation, WorkingDirPath).Write();
             new OperationWrapperBat(wrapperPath, this, operation, toReq, scriptPath).Write();
 
-            using (Process process = StartCommandProcessor(wrapperPath, "", true))
+            try
             {
-                process.StandardInput.Close();
-                System.Threading.Tasks.Task<string> stderr = process.StandardError.ReadToEndAsync();
-                string stdout = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                if (process.ExitCode != 0)
+                using (Process process = StartCommandProcessor(wrapperPath, "", true))
                 {
-                    throw new TaskOperationFailedException(Id, Type, operation.Name, stdout, stderr.Result);
+                    process.StandardInput.Close();
+                    System.Threading.Tasks.Task<string> stderr = process.StandardError.ReadToEndAsync();
+                    string stdout = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        throw new TaskOperationFailedException(Id, Type, operation.Name, stdout, stderr.Result);
+                    }
+                    return stdout;
                 }
-                return stdout;
+            }
+            finally
+            {
+                FileUtils.Delete(scriptPath, wrapperPath);
             }
         }
 
