@@ -16,9 +16,10 @@ namespace MilaLia.Neutro.Tests
     {
         private const string LINK_LOCAL_ADDRESS = "169.254.77.1/32";
 
-        private static Process StartService(string binDir, StringBuilder output)
+        /// <summary>Starts the agent as the README does: mono-service run by NeutroAgent, the mono runtime named after the service.</summary>
+        internal static Process StartService(string binDir, StringBuilder output)
         {
-            Process service = Programs.Start("mono-service", "--debug -l:" + Path.Combine(Path.GetTempPath(), "neutro-test-" + Guid.NewGuid() + ".lock") + " " + Path.Combine(binDir, "NeutroAgent.exe"));
+            Process service = Programs.Start(Path.Combine(binDir, "NeutroAgent"), "/usr/lib/mono/4.5/mono-service.exe -l:" + Path.Combine(Path.GetTempPath(), "neutro-test-" + Guid.NewGuid() + ".lock") + " " + Path.Combine(binDir, "NeutroAgent.exe"));
             service.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
             service.BeginOutputReadLine();
             WaitFor(output, "Starting TaskUpdater");

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
@@ -86,23 +87,22 @@ namespace MilaLia.Neutro.Tests
         }
 
         [Fact]
-        public void UptimeNeutroPrintsTheUptimeOfTheNeutroAgentProcess()
+        public void UptimeNeutroPrintsTheUptimeOfTheAgentStartedAsTheReadmeSays()
         {
-            string agentPath = Path.Combine(Path.GetTempPath(), "NeutroAgent");
-            File.Copy("/bin/sleep", agentPath, true);
-            using (Process agent = Process.Start(agentPath, "30"))
+            using (Process agent = AgentServiceTests.StartService(Programs.BinDir, new StringBuilder()))
             {
                 Thread.Sleep(2500);
                 try
                 {
                     string output = Programs.Mono("Uptime.exe", "--neutro");
 
-                    Assert.InRange(ParseUptime(output, "Neutro Agent Uptime").TotalSeconds, 2, 20);
+                    Assert.InRange(ParseUptime(output, "Neutro Agent Uptime").TotalSeconds, 2, 60);
                     Assert.DoesNotContain("System Uptime", output);
                 }
                 finally
                 {
-                    agent.Kill();
+                    Process.Start("kill", "-TERM " + agent.Id).WaitForExit();
+                    agent.WaitForExit(30000);
                 }
             }
         }
