@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using NetMQ;
@@ -207,10 +208,19 @@ namespace ZMQ
             set { Inner.Options.Linger = TimeSpan.FromMilliseconds(value); }
         }
 
-        /// <summary>NetMQ has no OS socket to show: always IntPtr.Zero.</summary>
+        /// <summary>
+        /// The OS descriptor that signals the socket's events, as libzmq's ZMQ_FD: under NetMQ the socket of the
+        /// mailbox's signaler, which NetMQ keeps internal (NetMQSocket.SocketHandle.Handle).
+        /// </summary>
         public IntPtr FD
         {
-            get { return IntPtr.Zero; }
+            get
+            {
+                const BindingFlags INTERNAL = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                object core = typeof(NetMQSocket).GetProperty("SocketHandle", INTERNAL).GetValue(Inner);
+                var signaler = (System.Net.Sockets.Socket)core.GetType().GetProperty("Handle", INTERNAL).GetValue(core);
+                return signaler.Handle;
+            }
         }
 
         public object GetSockOpt(SocketOpt option)
@@ -304,7 +314,7 @@ namespace ZMQ
         /// <summary>Sends one frame, waiting as long as the socket cannot take it.</summary>
         private void Send(byte[] data, bool more)
         {
-            Context.CheckTerminated();
+            CheckOpen();
             while (!Inner.TrySendFrame(SLICE, data, more))
             {
                 Context.CheckTerminated();
@@ -323,7 +333,7 @@ namespace ZMQ
         /// <summary>Receives one frame; with NOBLOCK, null when none is waiting.</summary>
         public byte[] Recv(SendRecvOpt option)
         {
-            Context.CheckTerminated();
+            CheckOpen();
             byte[] frame;
             if ((option & SendRecvOpt.NOBLOCK) != 0)
             {
@@ -380,6 +390,16 @@ namespace ZMQ
         }
 
         #endregion
+
+        /// <summary>Sending and receiving need an open socket and a live context.</summary>
+        private void CheckOpen()
+        {
+            if (Inner.IsDisposed)
+            {
+                throw new ObjectDisposedException(GetType().FullName, "The socket is closed");
+            }
+            Context.CheckTerminated();
+        }
 
         /// <summary>Closes the socket (also fine after its context was disposed, and twice).</summary>
         public void Dispose()

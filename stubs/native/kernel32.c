@@ -7,6 +7,7 @@
  *   TerminateJobObject, QueryInformationJobObject, SetInformationJobObject,
  *   CloseHandle                003_NeutroAgent/src/beaker/agent/csharp/Agent/JobObject.cs
  *                              (and 003_NeutroAgent/src/tests/SpikeCreateJobObject.cs)
+ *   SetHandleInformation       003_NeutroAgent/src/tests/ForkAndSockets.cs
  * Mono gives errno to Marshal.GetLastWin32Error(), so errno is set to the
  * Windows error number where the callers look at it.
  *
@@ -36,10 +37,15 @@
  *   none is left; the exit code asked for cannot be given to a killed process.
  * - Of the limits only JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE is kept: the job's
  *   processes are killed when this process closes its last handle to the job.
+ *
+ * SetHandleInformation: the handle is a file descriptor; HANDLE_FLAG_INHERIT
+ * is the opposite of its FD_CLOEXEC (HANDLE_FLAG_PROTECT_FROM_CLOSE has no
+ * counterpart and is ignored).
  */
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <errno.h>
+#include <fcntl.h>
 #include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
@@ -590,4 +596,15 @@ BOOL CloseHandle(HANDLE hObject)
     pthread_mutex_unlock(&lock);
     errno = ok ? 0 : ERROR_INVALID_HANDLE;
     return ok;
+}
+
+#define HANDLE_FLAG_INHERIT 1
+
+BOOL SetHandleInformation(HANDLE hObject, uint32_t dwMask, uint32_t dwFlags)
+{
+    int fd = (int)(intptr_t)hObject, flags = fcntl(fd, F_GETFD);
+    if (flags >= 0 && (dwMask & HANDLE_FLAG_INHERIT))
+        flags = fcntl(fd, F_SETFD, dwFlags & HANDLE_FLAG_INHERIT ? flags & ~FD_CLOEXEC : flags | FD_CLOEXEC);
+    errno = flags < 0 ? ERROR_INVALID_HANDLE : 0;
+    return flags >= 0;
 }

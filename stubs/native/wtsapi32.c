@@ -5,7 +5,9 @@
  *   WTSEnumerateSessions(A), WTSQuerySessionInformation(A), WTSFreeMemory,
  *   WTSOpenServer(A), WTSCloseServer
  * called by 001_components/src/components/DiscoveryNode/node/WinSessionsInfo.cs
- * (and the test program .../agent/tests/SessionsInfo.cs). Without a CharSet
+ * and the test program .../agent/tests/SessionsInfo.cs; the latter also calls
+ * winsta.dll's WinStationQueryInformation(W), which is here too (its dllmap
+ * sends winsta.dll to this library). Without a CharSet
  * Mono looks the functions up with their ANSI "A" names too: both are exported.
  *
  * The sessions are the logins of this machine: the USER_PROCESS records of
@@ -14,7 +16,11 @@
  * its station name is the record's terminal line (pts/0, tty1, ...), and its
  * state WTSActive. WTSQuerySessionInformation answers WTSUserName (the user of
  * the record), WTSDomainName (this host's name), WTSSessionId, WTSWinStationName
- * and WTSConnectState; other classes are not supported (FALSE).
+ * WTSConnectState, WTSLogonTime (the record's time), WTSIdleTime (since the
+ * last input: the access time of the record's terminal, else the logon),
+ * WTSClientAddress (the record's remote IPv4 address; AF_UNSPEC when there is
+ * none) and WTSSessionInfo (WTSINFOA); other classes are not supported (FALSE).
+ * Times are FILETIMEs (100 ns since 1601), durations in 100 ns.
  * Only the local server is known. Errors: Mono returns errno, as set by the
  * called function, from Marshal.GetLastWin32Error(), so errno is set to the
  * Windows error number.
@@ -24,9 +30,12 @@
 #include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/stat.h>
+#include <sys/time.h>
 #include <unistd.h>
 #include <utmpx.h>
 
@@ -38,10 +47,14 @@ typedef void *HANDLE;
 #define ERROR_NOT_SUPPORTED 50
 #define ERROR_BAD_NETPATH 53
 #define ERROR_INVALID_PARAMETER 87
+#define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_CTX_WINSTATION_NOT_FOUND 7022
 
 enum { WTSActive = 0 };
-enum { WTSSessionId = 4, WTSUserName = 5, WTSWinStationName = 6, WTSDomainName = 7, WTSConnectState = 8 };
+enum { WTSSessionId = 4, WTSUserName = 5, WTSWinStationName = 6, WTSDomainName = 7, WTSConnectState = 8,
+       WTSClientAddress = 14, WTSIdleTime = 17, WTSLogonTime = 18, WTSSessionInfo = 24 };
+enum { AF_UNSPEC_WTS = 0, AF_INET_WTS = 2 };
+enum { WinStationInformation = 8 };
 
 typedef struct {
     int SessionId;
@@ -49,10 +62,35 @@ typedef struct {
     int State;
 } WTS_SESSION_INFOA;
 
+typedef struct {
+    uint32_t AddressFamily;
+    unsigned char Address[20];          /* IPv4: bytes 2 to 5 */
+} WTS_CLIENT_ADDRESS;
+
+typedef struct {
+    int State;
+    uint32_t SessionId, IncomingBytes, OutgoingBytes, IncomingFrames, OutgoingFrames,
+             IncomingCompressedBytes, OutgoingCompressedBytes;
+    char WinStationName[32], Domain[17], UserName[21];
+    int64_t ConnectTime, DisconnectTime, LastInputTime, LogonTime, CurrentTime;
+} WTSINFOA;
+
+typedef struct {
+    int State;
+    uint16_t WinStationName[33];
+    int SessionId, Unknown;
+    int64_t ConnectTime, DisconnectTime, LastInputTime, LoginTime;
+    unsigned char ProtocolStatus[1012]; /* PROTOCOLSTATUS: counters, left zero */
+    uint16_t Domain[18], UserName[24];
+    int64_t CurrentTime;
+} WINSTATIONINFORMATIONW;
+
 struct session {
     int id;
     char line[sizeof ((struct utmpx *)0)->ut_line + 1];
     char user[sizeof ((struct utmpx *)0)->ut_user + 1];
+    int64_t logon;                      /* FILETIME */
+    uint32_t addr[4];                   /* ut_addr_v6 */
 };
 
 static pthread_mutex_t utmp_lock = PTHREAD_MUTEX_INITIALIZER;   /* getutxent is not reentrant */
@@ -77,6 +115,41 @@ static void copy_field(char *to, const char *from, size_t size)
     to[n] = 0;
 }
 
+static int64_t filetime(time_t sec, long usec)
+{
+    return ((int64_t)sec + 11644473600LL) * 10000000 + usec * 10;
+}
+
+static int64_t now(void)
+{
+    struct timeval tv;
+    gettimeofday(&tv, NULL);
+    return filetime(tv.tv_sec, tv.tv_usec);
+}
+
+/* The time of the last input on the session's terminal, else of the logon. */
+static int64_t last_input(const struct session *s)
+{
+    char path[sizeof s->line + 5];
+    struct stat st;
+    snprintf(path, sizeof path, "/dev/%s", s->line);
+    return stat(path, &st) == 0 ? filetime(st.st_atim.tv_sec, st.st_atim.tv_nsec / 1000) : s->logon;
+}
+
+static void host_name(char *host, size_t size)
+{
+    if (gethostname(host, size) < 0) host[0] = 0;
+    host[size - 1] = 0;
+}
+
+/* ASCII names to UTF-16, cut to the field */
+static void widen(uint16_t *to, const char *from, size_t size)
+{
+    size_t i;
+    for (i = 0; i < size - 1 && from[i]; i++) to[i] = (unsigned char)from[i];
+    to[i] = 0;
+}
+
 /* The sessions, or with id >= 0 only that one; returns their number, or -1. */
 static int read_sessions(int id, struct session **out)
 {
@@ -97,6 +170,8 @@ static int read_sessions(int id, struct session **out)
         s[n].id = place;
         copy_field(s[n].line, u->ut_line, sizeof u->ut_line);
         copy_field(s[n].user, u->ut_user, sizeof u->ut_user);
+        s[n].logon = filetime(u->ut_tv.tv_sec, u->ut_tv.tv_usec);
+        memcpy(s[n].addr, u->ut_addr_v6, sizeof s[n].addr);
         n++;
     }
     endutxent();
@@ -159,9 +234,13 @@ BOOL WTSQuerySessionInformationA(HANDLE hServer, int SessionId, int WTSInfoClass
     struct session *s = NULL;
     char host[256];
     const char *text = NULL;
+    const void *data = NULL;
     void *buf;
-    size_t size;
+    size_t size = 0;
     int value = 0, err = 0;
+    int64_t ticks = 0;
+    WTS_CLIENT_ADDRESS address = { AF_UNSPEC_WTS, { 0 } };
+    WTSINFOA info = { 0 };
 
     if (!ppBuffer || !pBytesReturned) {
         errno = ERROR_INVALID_PARAMETER;
@@ -175,19 +254,42 @@ BOOL WTSQuerySessionInformationA(HANDLE hServer, int SessionId, int WTSInfoClass
     case WTSUserName: text = s->user; break;
     case WTSWinStationName: text = s->line; break;
     case WTSDomainName:
-        if (gethostname(host, sizeof host) < 0) host[0] = 0;
-        host[sizeof host - 1] = 0;
+        host_name(host, sizeof host);
         text = host;
         break;
     case WTSSessionId: value = s->id; break;
     case WTSConnectState: value = WTSActive; break;
+    case WTSLogonTime: ticks = s->logon; data = &ticks; size = sizeof ticks; break;
+    case WTSIdleTime: ticks = now() - last_input(s); data = &ticks; size = sizeof ticks; break;
+    case WTSClientAddress:
+        if (s->addr[0] && !s->addr[1] && !s->addr[2] && !s->addr[3]) {   /* IPv4, in network order */
+            address.AddressFamily = AF_INET_WTS;
+            memcpy(address.Address + 2, s->addr, 4);
+        }
+        data = &address;
+        size = sizeof address;
+        break;
+    case WTSSessionInfo:
+        info.State = WTSActive;
+        info.SessionId = (uint32_t)s->id;
+        copy_field(info.WinStationName, s->line, sizeof info.WinStationName - 1);
+        host_name(host, sizeof host);
+        copy_field(info.Domain, host, sizeof info.Domain - 1);
+        copy_field(info.UserName, s->user, sizeof info.UserName - 1);
+        info.ConnectTime = info.LogonTime = s->logon;
+        info.LastInputTime = last_input(s);
+        info.CurrentTime = now();
+        data = &info;
+        size = sizeof info;
+        break;
     default: err = ERROR_NOT_SUPPORTED; break;
     }
     if (!err) {
-        size = text ? strlen(text) + 1 : sizeof value;
+        if (text) data = text, size = strlen(text) + 1;
+        else if (!data) data = &value, size = sizeof value;
         if (!(buf = malloc(size))) err = ERROR_NOT_ENOUGH_MEMORY;
         else {
-            memcpy(buf, text ? (const void *)text : (const void *)&value, size);
+            memcpy(buf, data, size);
             *ppBuffer = buf;
             *pBytesReturned = (uint32_t)size;
         }
@@ -210,7 +312,7 @@ HANDLE WTSOpenServerA(const char *pServerName)
 {
     char host[256];
     if (!pServerName || !pServerName[0] || !strcmp(pServerName, ".") || !strcasecmp(pServerName, "localhost") ||
-        (gethostname(host, sizeof host) == 0 && (host[sizeof host - 1] = 0, !strcasecmp(pServerName, host)))) {
+        (host_name(host, sizeof host), !strcasecmp(pServerName, host))) {
         errno = 0;
         return &local_server;
     }
@@ -224,3 +326,38 @@ void WTSCloseServer(HANDLE hServer)
 {
     (void)hServer;
 }
+
+/* winsta.dll: WinStationInformation of a session, into the caller's buffer. */
+BOOL WinStationQueryInformationW(HANDLE hServer, int SessionId, int WinStationInformationClass,
+                                 WINSTATIONINFORMATIONW *pWinStationInformation, uint32_t WinStationInformationLength,
+                                 uint32_t *pReturnLength)
+{
+    struct session *s = NULL;
+    char host[256];
+    WINSTATIONINFORMATIONW *info = pWinStationInformation;
+    int err = 0;
+
+    if (!is_server(hServer)) err = ERROR_INVALID_HANDLE;
+    else if (WinStationInformationClass != WinStationInformation) err = ERROR_NOT_SUPPORTED;
+    else if (!info || !pReturnLength || WinStationInformationLength < sizeof *info) err = ERROR_INSUFFICIENT_BUFFER;
+    else if (SessionId < 0 || read_sessions(SessionId, &s) <= 0) err = ERROR_CTX_WINSTATION_NOT_FOUND;
+    else {
+        memset(info, 0, sizeof *info);
+        info->State = WTSActive;
+        widen(info->WinStationName, s->line, sizeof info->WinStationName / 2);
+        info->SessionId = s->id;
+        info->ConnectTime = info->LoginTime = s->logon;
+        info->LastInputTime = last_input(s);
+        host_name(host, sizeof host);
+        widen(info->Domain, host, sizeof info->Domain / 2);
+        widen(info->UserName, s->user, sizeof info->UserName / 2);
+        info->CurrentTime = now();
+        *pReturnLength = sizeof *info;
+    }
+    free(s);
+    errno = err;
+    return err == 0;
+}
+
+BOOL WinStationQueryInformation(HANDLE, int, int, WINSTATIONINFORMATIONW *, uint32_t, uint32_t *)
+    __attribute__((alias("WinStationQueryInformationW")));

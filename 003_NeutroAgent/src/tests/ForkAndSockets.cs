@@ -32,7 +32,7 @@ namespace MilaLia.Neutro.Agent.tests
 
 			Console.WriteLine ("WorkingDir ({0}) - BatchScript ({1})", workingDir, batchScript);
 
-			ProcessStartInfo processInfo = new ProcessStartInfo (batchScript);
+			ProcessStartInfo processInfo = new ProcessStartInfo ("cmd.exe", "/c \"" + batchScript + "\"");
 			processInfo.CreateNoWindow = true;
 			processInfo.UseShellExecute = false;
 			processInfo.WorkingDirectory = workingDir;
@@ -114,7 +114,7 @@ namespace MilaLia.Neutro.Agent.tests
 					bool unused = ForkAndSockets.SetHandleInformation(new IntPtr(actualSocket), HANDLE_FLAGS.INHERIT, HANDLE_FLAGS.NOP);
 					Console.WriteLine ("SetHandleInformation: " + unused);
 
-					fork.ForkProcess ("C:\\Documents and Settings\\operator\\task_name2_wrapper.bat");
+					fork.ForkProcess (args.Length >= 1 ? args [0] : "C:\\Documents and Settings\\operator\\task_name2_wrapper.bat");
 
 					Console.WriteLine("Hit a key to terminate the main program...");
 					Console.ReadLine();

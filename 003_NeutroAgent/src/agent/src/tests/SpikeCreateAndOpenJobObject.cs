@@ -96,7 +96,7 @@ exit %ERRORLEVEL%
             String workDir = new FileInfo(batchScript).DirectoryName;
             Console.WriteLine($"WorkingDir ({workDir}) - BatchScript ({batchScript})");
 
-            ProcessStartInfo psiStart = new ProcessStartInfo(batchScript)
+            ProcessStartInfo psiStart = new ProcessStartInfo("cmd.exe", "/c \"" + batchScript + "\"")
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
