@@ -376,6 +376,8 @@ namespace System.Management
 
         public void Dispose()
         {
+            // A disposed object has released its properties
+            properties.Clear();
         }
     }
 }

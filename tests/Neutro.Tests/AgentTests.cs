@@ -228,6 +228,28 @@ namespace MilaLia.Neutro.Tests
         }
 
         [Fact]
+        public void TaskUpdatesWaitForAMasterThatIsDown()
+        {
+            Handshake();
+            master.Down();
+            Thread.Sleep(1000);
+            Submit(taskId, "sleep 3 & exit 4");
+            WaitForEnd(taskId);
+            Thread.Sleep(2000);
+            master.Up();
+
+            TaskInstanceUpdate update;
+            do
+            {
+                update = master.Receive(NodeMessageType.TASKSUPDATE).TasksUpdate.TaskList.Single(t => t.Id == taskId);
+            } while (update.Status == MilaLia.Neutro.Tasks.Protobuf.TaskStatus.RUN);
+
+            Assert.Equal(MilaLia.Neutro.Tasks.Protobuf.TaskStatus.EXIT, update.Status);
+            Assert.Equal(4, update.ExitCode);
+            Dispose(taskId);
+        }
+
+        [Fact]
         public void BusyWorkersAnswerTheBusyErrorAtOnce()
         {
             Handshake();

@@ -30,6 +30,7 @@ namespace MilaLia.Neutro.Tests
             int[] indexes = IndexesOf(output, SECTIONS);
             Assert.DoesNotContain(-1, indexes);
             Assert.Equal(indexes.OrderBy(i => i), indexes);
+            Assert.Contains(" Family ", output); // the CPU caption, read after the name from the same WMI object
             Assert.Contains("Total RAM MB (", output);
             Assert.Contains("is VM (", output);
             Assert.Contains("Number of logged user (", output);
@@ -121,11 +122,12 @@ namespace MilaLia.Neutro.Tests
         [Fact]
         public void PusherProtobufPushesItsNodeMessagesToThePuller()
         {
-            string output = Programs.Mono("Spikes.exe", "tcp://127.0.0.1:20021,tcp://127.0.0.1:20022,tcp://127.0.0.1:20023 tcp://127.0.0.1:20022 3 100 1", "\n");
+            string output = Programs.Mono("Spikes.exe", "tcp://127.0.0.1:20021,tcp://127.0.0.1:20022,tcp://127.0.0.1:20023 2 3 100 1", "\n");
 
             Assert.Equal(3, Regex.Matches(output, @"received message \(\d+\) of length \(\d+\): type\(HOSTUPDATE\)").Count);
             Assert.Contains("Server threads received (3) messages", output);
             Assert.EndsWith("Closing...", output.Trim());
+            Assert.Contains("for host nr(1)", output);
         }
     }
 }

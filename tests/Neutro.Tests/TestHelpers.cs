@@ -64,9 +64,20 @@ namespace MilaLia.Neutro.Tests
     internal sealed class TestMaster : IDisposable
     {
         private readonly Context context = new Context(1);
-        private readonly Socket pull;
+        private Socket pull;
 
         internal TestMaster()
+        {
+            Up();
+        }
+
+        /// <summary>Closes the pull socket, as a master that is down; Up binds it again.</summary>
+        internal void Down()
+        {
+            pull.Dispose();
+        }
+
+        internal void Up()
         {
             pull = context.Socket(SocketType.PULL);
             pull.Bind("tcp://*:20001");

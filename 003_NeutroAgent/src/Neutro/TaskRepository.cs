@@ -11,7 +11,7 @@ namespace MilaLia.Neutro.Agent
 		{
 		}
 
-		internal TaskRepository GetInstance(){
+		internal static TaskRepository GetInstance(){
 			return Holder.instance;
 		}
 

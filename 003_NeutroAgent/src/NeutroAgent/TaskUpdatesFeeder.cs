@@ -50,10 +50,6 @@ namespace MilaLia.Neutro.Agent
         protected override Boolean ShouldSendMessage(Boolean socketWillBlock)
         {
             this.TaskUpdatesQueue.WaitForElements();
-            if (socketWillBlock)
-            {
-                ReadTaskUpdates();
-            }
             return Agent.SharedInstance.Status == AgentStatus.RUNNING && !ToBeTerminated() && !socketWillBlock;
         }
 

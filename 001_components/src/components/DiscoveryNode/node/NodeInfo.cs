@@ -16,24 +16,20 @@ namespace MilaLia.Neutro.Agent.Node {
 		internal const string ERRORPC = "Unable to get value. Perhaps your Performance Registry is broken? Fix it with lodctr.exe /R.";
 
 		internal static string GetWmiItemString (ManagementObject item, string label) {
-			using (item) {
-				try {
-					return item[label].ToString ();
-				}
-				catch {
-					return VALUE_NOT_FOUND_STRING;
-				}
+			try {
+				return item[label].ToString ();
+			}
+			catch {
+				return VALUE_NOT_FOUND_STRING;
 			}
 		}
 
 		internal static long GetWmiItemLong (ManagementObject item, string label) {
-			using (item) {
-				try {
-					return long.Parse (item[label].ToString ());
-				}
-				catch {
-					return VALUE_NOT_FOUND_INT;
-				}
+			try {
+				return long.Parse (item[label].ToString ());
+			}
+			catch {
+				return VALUE_NOT_FOUND_INT;
 			}
 		}
 

@@ -213,7 +213,7 @@ namespace MilaLia.Neutro.Agent
 				endpoints = args [0].Split (',');
 			}
 			if (args.Length >= 2) {
-				endpoints [1] = args [1];
+				int.TryParse (args [1], out numHosts);
 			}
 			if (args.Length >= 3) {
 				int.TryParse (args [2], out numSends);
