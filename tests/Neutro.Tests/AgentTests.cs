@@ -80,6 +80,17 @@ namespace MilaLia.Neutro.Tests
             throw new TimeoutException("Task (" + id + ") still running");
         }
 
+        /// <summary>The first update of the task that the master receives with another status than RUN.</summary>
+        private TaskInstanceUpdate ReceiveUpdateAfterRun(string id)
+        {
+            TaskInstanceUpdate update;
+            do
+            {
+                update = master.Receive(NodeMessageType.TASKSUPDATE).TasksUpdate.TaskList.Single(t => t.Id == id);
+            } while (update.Status == MilaLia.Neutro.Tasks.Protobuf.TaskStatus.RUN);
+            return update;
+        }
+
         private static void AssertError(ErrorType errorType, MasterMessageResponse response)
         {
             Assert.Equal(ResponseType.ERROR, response.ResponseType);
@@ -216,11 +227,7 @@ namespace MilaLia.Neutro.Tests
             Handshake();
             Submit(taskId, "exit 3");
 
-            TaskInstanceUpdate update;
-            do
-            {
-                update = master.Receive(NodeMessageType.TASKSUPDATE).TasksUpdate.TaskList.Single(t => t.Id == taskId);
-            } while (update.Status == MilaLia.Neutro.Tasks.Protobuf.TaskStatus.RUN);
+            TaskInstanceUpdate update = ReceiveUpdateAfterRun(taskId);
 
             Assert.Equal(MilaLia.Neutro.Tasks.Protobuf.TaskStatus.EXIT, update.Status);
             Assert.Equal(3, update.ExitCode);
@@ -238,11 +245,7 @@ namespace MilaLia.Neutro.Tests
             Thread.Sleep(2000);
             master.Up();
 
-            TaskInstanceUpdate update;
-            do
-            {
-                update = master.Receive(NodeMessageType.TASKSUPDATE).TasksUpdate.TaskList.Single(t => t.Id == taskId);
-            } while (update.Status == MilaLia.Neutro.Tasks.Protobuf.TaskStatus.RUN);
+            TaskInstanceUpdate update = ReceiveUpdateAfterRun(taskId);
 
             Assert.Equal(MilaLia.Neutro.Tasks.Protobuf.TaskStatus.EXIT, update.Status);
             Assert.Equal(4, update.ExitCode);
