@@ -2,12 +2,12 @@
  * Stand-in for kernel32.dll, for Mono on Linux (each program's .config maps
  * kernel32.dll to this libkernel32.so with a dllmap). Only the functions the
  * Neutro code calls through P/Invoke:
- *   GetPrivateProfileStringW   003_NeutroAgent/src/NeutroAgent/IniFile.cs
+ *   GetPrivateProfileStringW   src/NeutroAgent/IniFile.cs
  *   CreateJobObjectW, OpenJobObjectW, AssignProcessToJobObject,
  *   TerminateJobObject, QueryInformationJobObject, SetInformationJobObject,
- *   CloseHandle                003_NeutroAgent/src/beaker/agent/csharp/Agent/JobObject.cs
- *                              (and 003_NeutroAgent/src/tests/SpikeCreateJobObject.cs)
- *   SetHandleInformation       003_NeutroAgent/src/tests/ForkAndSockets.cs
+ *   CloseHandle                src/NeutroAgent/JobObject.cs
+ *                              (and src/Spikes/tests/SpikeCreateJobObject.cs)
+ *   SetHandleInformation       src/Spikes/tests/ForkAndSockets.cs
  * Mono gives errno to Marshal.GetLastWin32Error(), so errno is set to the
  * Windows error number where the callers look at it.
  *

@@ -2,7 +2,7 @@
  * Stand-in for ws2_32.dll (Windows Sockets), for Mono on Linux (the spikes'
  * .config maps ws2_32.dll to this libws2_32.so with a dllmap). Only the
  * function the Neutro code calls through P/Invoke:
- *   closesocket                003_NeutroAgent/src/tests/SpikeZMQWrongSocketHandler.cs
+ *   closesocket                src/Spikes/tests/SpikeZMQWrongSocketHandler.cs
  * A socket is a file descriptor. As set by the called function, Mono gives
  * errno to Marshal.GetLastWin32Error(), so errno is the WSA error number.
  */

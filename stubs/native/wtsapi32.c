@@ -4,8 +4,8 @@
  * libwtsapi32.so with a dllmap):
  *   WTSEnumerateSessions(A), WTSQuerySessionInformation(A), WTSFreeMemory,
  *   WTSOpenServer(A), WTSCloseServer
- * called by 001_components/src/components/DiscoveryNode/node/WinSessionsInfo.cs
- * and the test program .../agent/tests/SessionsInfo.cs; the latter also calls
+ * called by src/NeutroAgent/Node/WinSessionsInfo.cs
+ * and the spike program src/Spikes/tests/SessionsInfo.cs; the latter also calls
  * winsta.dll's WinStationQueryInformation(W), which is here too (its dllmap
  * sends winsta.dll to this library). Without a CharSet
  * Mono looks the functions up with their ANSI "A" names too: both are exported.
