@@ -44,9 +44,9 @@ namespace MilaLia.Neutro.Agent
 
         internal static string Cmd(string cmdPath, string scriptPath, bool ignoreAutorun, bool doCall)
         {
-            string ignore1 = ignoreAutorun ? " /d " : "";
-            string doCall1 = doCall ? " call " : "";
-            return cmdPath + ignore1 + " /c " + doCall1 + Quotes(scriptPath);
+            string ignoreAutorunSwitch = ignoreAutorun ? " /d " : "";
+            string callCommand = doCall ? " call " : "";
+            return cmdPath + ignoreAutorunSwitch + " /c " + callCommand + Quotes(scriptPath);
         }
 
         internal static string EchoOff()

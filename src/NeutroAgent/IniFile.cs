@@ -36,12 +36,12 @@ namespace MilaLia.Neutro.Agent
             bool rc = false;
             lock (lockobj)
             {
-                DateTime lastwrite2 = File.GetLastWriteTime(this.filePath);
-                if (this.lastwrite < lastwrite2)
+                DateTime newLastwrite = File.GetLastWriteTime(this.filePath);
+                if (this.lastwrite < newLastwrite)
                 {
                     logger.Info("Resource file configuration changed");
                     rc = true;
-                    this.lastwrite = lastwrite2;
+                    this.lastwrite = newLastwrite;
                 }
             }
             return rc;
@@ -58,30 +58,29 @@ namespace MilaLia.Neutro.Agent
         {
             string buffer = new string(' ', 65536);
             IniFile.GetPrivateProfileString(null, null, null, buffer, 65536, this.filePath);
-            List<string> list = new List<string>(buffer.Split('\0'));
-            list.RemoveRange(list.Count - 2, 2);
-            return list;
+            List<string> categories = new List<string>(buffer.Split('\0'));
+            categories.RemoveRange(categories.Count - 2, 2);
+            return categories;
         }
 
         private List<string> GetKeys(string category)
         {
             string buffer = new string(' ', 32768);
             IniFile.GetPrivateProfileString(category, null, null, buffer, 32768, this.filePath);
-            List<string> list = new List<string>(buffer.Split('\0'));
-            list.RemoveRange(list.Count - 2, 2);
-            return list;
+            List<string> keys = new List<string>(buffer.Split('\0'));
+            keys.RemoveRange(keys.Count - 2, 2);
+            return keys;
         }
 
         protected List<string> GetKeysValues(string category)
         {
-            List<string> list = new List<string>();
-            List<string> list2 = this.GetKeys(category);
-            foreach (string current in list2)
+            List<string> keysValues = new List<string>();
+            foreach (string key in this.GetKeys(category))
             {
-                string value = this.GetValue(category, current);
-                list.Add(current + "=" + value);
+                string value = this.GetValue(category, key);
+                keysValues.Add(key + "=" + value);
             }
-            return list;
+            return keysValues;
         }
     }
 }

@@ -95,9 +95,9 @@ namespace MilaLia.Neutro.Agent {
 		private static void ScanDiskDrive (ref bool isVm, ref string hypervisor) {
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_DiskDrive")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							String caption = NodeInfo.GetWmiItemString (forin, "Caption");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							String caption = NodeInfo.GetWmiItemString (mo, "Caption");
 							if (!String.IsNullOrWhiteSpace (caption) && !caption.Equals (NodeInfo.VALUE_NOT_FOUND_STRING)) {
 								MatchHypervisor (ref isVm, ref hypervisor, caption);
 							} else {

@@ -37,10 +37,10 @@ namespace MilaLia.Neutro.Agent.Node {
 			List<string> ret = new List<string> ();
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_OperatingSystem")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							String caption = GetWmiItemString (forin, "Caption");
-							String csdVersion = GetWmiItemString (forin, "CSDVersion");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							String caption = GetWmiItemString (mo, "Caption");
+							String csdVersion = GetWmiItemString (mo, "CSDVersion");
 							ret.Add (caption + " " + csdVersion);
 						}
 					}
@@ -58,9 +58,9 @@ namespace MilaLia.Neutro.Agent.Node {
 			List<string> ret = new List<string> ();
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_Processor")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							ret.Add (GetWmiItemString (forin, "AddressWidth"));
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							ret.Add (GetWmiItemString (mo, "AddressWidth"));
 						}
 					}
 				}
@@ -78,10 +78,10 @@ namespace MilaLia.Neutro.Agent.Node {
 			List<string> ret = new List<string> ();
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_Processor")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							String name = GetWmiItemString (forin, "Name");
-							String capt = GetWmiItemString (forin, "Caption");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							String name = GetWmiItemString (mo, "Name");
+							String capt = GetWmiItemString (mo, "Caption");
 							ret.Add (name + " " + capt);
 						}
 					}
@@ -100,9 +100,9 @@ namespace MilaLia.Neutro.Agent.Node {
 			List<string> ret = new List<string> ();
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_Processor")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin)
-							ret.Add (GetWmiItemString (forin, "MaxClockSpeed"));
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo)
+							ret.Add (GetWmiItemString (mo, "MaxClockSpeed"));
 					}
 				}
 			}
@@ -120,9 +120,9 @@ namespace MilaLia.Neutro.Agent.Node {
 			int cpuInError = 0;
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_Processor")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							int cpuNumOfCores = (int) GetWmiItemLong(forin, "NumberOfCores");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							int cpuNumOfCores = (int) GetWmiItemLong(mo, "NumberOfCores");
 							if(cpuNumOfCores > 0){
 								num += cpuNumOfCores;
 							} else {
@@ -151,9 +151,9 @@ namespace MilaLia.Neutro.Agent.Node {
 			List<string> ret = new List<string> ();
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_ComputerSystem")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							long num = GetWmiItemLong (forin, "NumberOfProcessors");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							long num = GetWmiItemLong (mo, "NumberOfProcessors");
 							ret.Add (num.ToString ());
 						}
 					}
@@ -173,9 +173,9 @@ namespace MilaLia.Neutro.Agent.Node {
 			int ramInError = 0;
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_PhysicalMemory")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							long ms = GetWmiItemLong (forin, "Capacity");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							long ms = GetWmiItemLong (mo, "Capacity");
 							if(ms > 0) 
 							{
 								result += ms;
@@ -199,9 +199,9 @@ namespace MilaLia.Neutro.Agent.Node {
 			if(result <= 0) {
 				try {
 					using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_ComputerSystem")) {
-						foreach (ManagementObject forin in mos.Get ()) {
-							using (forin) {
-								long ms = GetWmiItemLong (forin, "TotalPhysicalMemory");
+						foreach (ManagementObject mo in mos.Get ()) {
+							using (mo) {
+								long ms = GetWmiItemLong (mo, "TotalPhysicalMemory");
 								result = ms;
 							}
 						}
@@ -224,9 +224,9 @@ namespace MilaLia.Neutro.Agent.Node {
 			long result = 0;
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_PageFileUsage")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							result = GetWmiItemLong (forin, "AllocatedBaseSize");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							result = GetWmiItemLong (mo, "AllocatedBaseSize");
 						}
 					}
 				}
@@ -244,10 +244,10 @@ namespace MilaLia.Neutro.Agent.Node {
 			List<VideoControllerElement> ret = new List<VideoControllerElement> ();
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_VideoController")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							String caption = GetWmiItemString (forin, "Caption");
-							long mem = GetWmiItemLong (forin, "AdapterRAM");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							String caption = GetWmiItemString (mo, "Caption");
+							long mem = GetWmiItemLong (mo, "AdapterRAM");
 							if(mem > 0) {
 								mem /= (1024 * 1024);	/* conversion from byte to mb */
 							}
@@ -356,10 +356,10 @@ namespace MilaLia.Neutro.Agent.Node {
 			long result = 0;
 			try {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_PageFileUsage")) {
-					foreach (ManagementObject forin in mos.Get ()) {
-						using (forin) {
-							alloc = GetWmiItemLong (forin, "AllocatedBaseSize");
-							cu = GetWmiItemLong (forin, "CurrentUsage");
+					foreach (ManagementObject mo in mos.Get ()) {
+						using (mo) {
+							alloc = GetWmiItemLong (mo, "AllocatedBaseSize");
+							cu = GetWmiItemLong (mo, "CurrentUsage");
 							if (alloc > 0 && cu >= 0) {
 								result = alloc - cu;
 							} else {
