@@ -169,7 +169,7 @@ namespace MilaLia.Neutro.Agent
                
         private String GetBindAddress()
         {
-            return "tcp://*:" + Port;
+            return TCP_BIND_ADDRESS_PREFIX + "*:" + Port;
         }
 
         private Socket InitWorkerSocket(Context zmqContext)

@@ -16,10 +16,10 @@ namespace MilaLia.Neutro.Agent
         protected override void SetAgentEnvironmentVariables(ITaskInstance taskInstance, string user)
         {
             base.SetAgentEnvironmentVariables(taskInstance, user);
-            SetEnvVar("NE_TASK_STDOUT", taskInstance.StdoutFilePath);
-            SetEnvVar("NE_TASK_STDERR", taskInstance.StderrFilePath);
-            SetEnvVar("NE_TASK_PID", taskInstance.Pid.ToString());
-            SetEnvVar("NE_TASK_STATUS", taskInstance.Status.ToString());
+            SetEnvVar(AgentConstants.TASK_STDOUT_ENVVAR, taskInstance.StdoutFilePath);
+            SetEnvVar(AgentConstants.TASK_STDERR_ENVVAR, taskInstance.StderrFilePath);
+            SetEnvVar(AgentConstants.TASK_PID_ENVVAR, taskInstance.Pid.ToString());
+            SetEnvVar(AgentConstants.TASK_STATUS_ENVVAR, taskInstance.Status.ToString());
         }
     }
 }

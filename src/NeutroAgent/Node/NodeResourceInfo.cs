@@ -204,7 +204,7 @@ namespace MilaLia.Neutro.Agent.Node
             vmResources.Add(BuildResource(ResourceName.is_vm, ResourceType.BOOL, ResourceMode.NA, false, vmInfo[0]));
             if (!String.IsNullOrWhiteSpace(vmInfo[1]))
             {
-                vmResources.Add(BuildResource("hypervisor", ResourceType.STRING, ResourceMode.NA, false, vmInfo[1]));
+                vmResources.Add(BuildResource(ResourceName.hypervisor, ResourceType.STRING, ResourceMode.NA, false, vmInfo[1]));
             }
             return vmResources;
         }
