@@ -2,7 +2,7 @@ namespace MilaLia.Neutro.Agent
 {
 	using NodeMessageType = MilaLia.Neutro.Resources.Protobuf.NodeMessageType;
 
-	using Context = global::ZMQ.Context;
+	using Context = ZMQ.Context;
 
 	class HostUpdatesFeeder : HostMessageFeeder
 	{
@@ -22,12 +22,12 @@ namespace MilaLia.Neutro.Agent
 		}
 
 		protected override bool ShouldSendMessage(bool socketWillBlock) {
-			return global::MilaLia.Neutro.Agent.Agent.SharedInstance.Status == AgentStatus.RUNNING;
+			return Agent.SharedInstance.Status == AgentStatus.RUNNING;
 		}
 
 		protected override bool ToBeTerminated ()
 		{
-			return base.ToBeTerminated () || global::MilaLia.Neutro.Agent.Agent.SharedInstance.Status == AgentStatus.CLOSING;
+			return base.ToBeTerminated () || Agent.SharedInstance.Status == AgentStatus.CLOSING;
 		}
 	}
 }

@@ -14,8 +14,7 @@ namespace MilaLia.Neutro.Agent
         internal List<string> GetResourceTags(string category, params string[] rawResourceList)
         {
             List<string> resources = new List<string>();
-            List<string> tagsRegex = new List<string>();
-            tagsRegex = this.GetKeysValues(category);
+            List<string> tagsRegex = this.GetKeysValues(category);
             foreach (string rawRes in rawResourceList)
             {
                 logger.Trace("Found raw Resource for category ({0}): ({1})", category, rawRes);

@@ -43,7 +43,6 @@ namespace MilaLia.Neutro.Agent
 
 		private string GetIpAddress(string hostname)
 		{
-			Dns.GetHostEntry(hostname);
 			IPHostEntry ipEntry = Dns.GetHostEntry(hostname);
 			IPAddress[] ipAddrTwo = ipEntry.AddressList;
 
@@ -89,7 +88,7 @@ namespace MilaLia.Neutro.Agent
 
 			ZMQ.Socket pushSocket = (ZMQ.Socket) socket;
 
-			using (ZMQ.Socket temp = pushSocket) {
+			using (pushSocket) {
 				Random random = new Random (DateTime.Now.Millisecond);
 				Thread.Sleep (random.Next(2 * sleepTime));
 
@@ -120,7 +119,7 @@ namespace MilaLia.Neutro.Agent
 			}
 
 			ZMQ.Socket pushSocket = (ZMQ.Socket) socket;
-			using (ZMQ.Socket temp = pushSocket) {
+			using (pushSocket) {
 				Random random = new Random (DateTime.Now.Millisecond);
 				Thread.Sleep (random.Next(2 * sleepTime));
 
@@ -130,7 +129,7 @@ namespace MilaLia.Neutro.Agent
 				for (int counter = 0; counter < numSends; counter++) {
 					string prefix = "" + (counter % numHosts);
 
-					long timestamp = (long) counter;
+					long timestamp = counter;
 					byte[] protobufedMessage = BuildMessage (prefix, timestamp);
 
 					Console.WriteLine ("Thread ({0}) sending message ({3}) of length ({1}) for host nr({2}), timestamp({4})", 
@@ -166,7 +165,7 @@ namespace MilaLia.Neutro.Agent
 
 			ZMQ.Socket pushSocket = (ZMQ.Socket) socket;
 
-			using (ZMQ.Socket temp = pushSocket) {
+			using (pushSocket) {
 				Random random = new Random (DateTime.Now.Millisecond);
 				Thread.Sleep (random.Next (2 * sleepTime));
 
@@ -238,7 +237,7 @@ namespace MilaLia.Neutro.Agent
 
 					ZMQ.Socket socket = context.Socket(ZMQ.SocketType.PUSH);
 
-					socket.HWM = (ulong)1;
+					socket.HWM = 1;
 					socket.Linger = 1000;
 
 					foreach (string ep in endpoints) {

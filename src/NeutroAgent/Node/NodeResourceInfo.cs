@@ -38,12 +38,10 @@ namespace MilaLia.Neutro.Agent.Node
         internal static NodeResourceInfo Instance { get { return NodeResourceInfo.InstanceHolder.NodeInfoInstance; } }
         private NodeResourceInfo()
         {
-            string resourcesFilePath;
-            resourcesFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "resources-conf.ini");
+            string resourcesFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "resources-conf.ini");
             this.resourceFile = new ResourceFile(resourcesFilePath);
 
-            string tagsFilePath;
-            tagsFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tags-conf.ini");
+            string tagsFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tags-conf.ini");
             this.tagFile = new TagFile(tagsFilePath);
 
             this.staticResourcesList = new List<Resource>();
