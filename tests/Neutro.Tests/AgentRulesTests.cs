@@ -14,7 +14,7 @@ using Xunit;
 namespace MilaLia.Neutro.Tests
 {
     /// <summary>
-    /// The rules the agent's jobs rest on.
+    /// The rules the agent's work rests on.
     /// </summary>
     public class AgentRulesTests
     {

@@ -14,7 +14,7 @@ using Xunit;
 namespace MilaLia.Neutro.Tests
 {
     /// <summary>
-    /// The agent's jobs, with the agent's classes joined by AgentMain and the test playing the master.
+    /// What the agent does for the master, with the agent's classes joined by AgentMain and the test playing the master.
     /// </summary>
     public class AgentTests : IDisposable
     {
