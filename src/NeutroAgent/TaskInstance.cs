@@ -158,13 +158,15 @@ namespace MilaLia.Neutro.Agent
             new MainBat(this).Write();
             new BaseWrapperBat(MainWrapperScriptFilePath, this, Definition.Main, inputOptions, Username, MainScriptFilePath).Write();
 
-            processController = new JobObjectProcessController(this);
+            // The TaskUpdater sees the controller only once its job holds the process: an empty job is an ended task.
+            IProcessController controller = new JobObjectProcessController(this);
             Process process = StartCommandProcessor(MainWrapperScriptFilePath, BatUtils.RedirStdout(StdoutFilePath) + BatUtils.RedirStderr(StderrFilePath), false);
-            processController.Init(process);
+            controller.Init(process);
             process.StandardInput.Close();
 
             lock (statusSem)
             {
+                processController = controller;
                 Pid = processController.Pid;
                 StartTime = Utils.UtcNowMillisec();
                 WriteFile(AgentConstants.TASK_PID_FILE, Pid.ToString());
