@@ -158,15 +158,13 @@ namespace MilaLia.Neutro.Agent
             new MainBat(this).Write();
             new BaseWrapperBat(MainWrapperScriptFilePath, this, Definition.Main, inputOptions, Username, MainScriptFilePath).Write();
 
-            // The TaskUpdater sees the controller only once its job holds the process: an empty job is an ended task.
-            IProcessController controller = new JobObjectProcessController(this);
+            processController = new JobObjectProcessController(this);
             Process process = StartCommandProcessor(MainWrapperScriptFilePath, BatUtils.RedirStdout(StdoutFilePath) + BatUtils.RedirStderr(StderrFilePath), false);
-            controller.Init(process);
+            processController.Init(process);
             process.StandardInput.Close();
 
             lock (statusSem)
             {
-                processController = controller;
                 Pid = processController.Pid;
                 StartTime = Utils.UtcNowMillisec();
                 WriteFile(AgentConstants.TASK_PID_FILE, Pid.ToString());
@@ -263,7 +261,8 @@ namespace MilaLia.Neutro.Agent
         {
             lock (statusSem)
             {
-                if (IsActive && processController != null && processController.HasTerminated())
+                // Only a started task can have ended: while Run starts it, its job is still empty.
+                if (Status == TaskStatus.RUN && processController != null && processController.HasTerminated())
                 {
                     int exitCode;
                     try
