@@ -101,7 +101,7 @@ namespace MilaLia.Neutro.Agent
 
         internal static string Cd(string path)
         {
-            return "cd " + Quotes(path);
+            return "cd /d " + Quotes(path);
         }
     }
 }

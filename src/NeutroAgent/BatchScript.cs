@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -26,7 +27,8 @@ namespace MilaLia.Neutro.Agent
 
         internal void Write(string batFilePath)
         {
-            using (StreamWriter sw = File.CreateText(batFilePath))
+            // cmd reads a batch file in the OEM code page
+            using (StreamWriter sw = new StreamWriter(batFilePath, false, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage)))
             {
                 sw.Write(ToString());
             }

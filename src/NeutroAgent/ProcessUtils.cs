@@ -32,6 +32,7 @@ namespace MilaLia.Neutro.Agent
                     {
                         logger.Debug("Process({0}) is not the original process of the task, saved startTime({1}), current process startTime({2})",
                             pid, startTimeTicks, process.StartTime.Ticks);
+                        process.Dispose();
                         process = null;
                     }
                 }
@@ -52,12 +53,17 @@ namespace MilaLia.Neutro.Agent
 
         private static void KillProcessAndChildren(int pid, ref bool succeed)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher
-                ("Select * From Win32_Process Where ParentProcessID=" + pid);
-            ManagementObjectCollection moc = searcher.Get();
-            foreach (ManagementObject mo in moc)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher
+                ("Select * From Win32_Process Where ParentProcessID=" + pid))
+            using (ManagementObjectCollection moc = searcher.Get())
             {
-                KillProcessAndChildren(Convert.ToInt32(mo["ProcessID"]), ref succeed);
+                foreach (ManagementObject mo in moc)
+                {
+                    using (mo)
+                    {
+                        KillProcessAndChildren(Convert.ToInt32(mo["ProcessID"]), ref succeed);
+                    }
+                }
             }
             // Get object again as the attributes might been removed when all the child are being killed
             Process process = null;
@@ -66,9 +72,6 @@ namespace MilaLia.Neutro.Agent
                 process = Process.GetProcessById(pid);
                 logger.Trace("Killing process ({0})", pid);
                 process.Kill();
-
-                process.Close();
-                process.Dispose();
             }
             catch (ArgumentException)
             {
@@ -93,6 +96,14 @@ namespace MilaLia.Neutro.Agent
 
                 logger.WarnException("Error killing process (" + pid + ") - process name (" + processName + ")", Ex);
                 succeed = process == null || process.HasExited;
+            }
+            finally
+            {
+                if (process != null)
+                {
+                    process.Close();
+                    process.Dispose();
+                }
             }
         }
     }

@@ -20,7 +20,7 @@ namespace MilaLia.Neutro.Agent
                 logger.Trace("Found raw Resource for category ({0}): ({1})", category, rawRes);
                 for (int i = 0; i < tagsRegex.Count;)
                 {
-                    string[] tagRegexPair = tagsRegex.ElementAt(i).Split('=');
+                    string[] tagRegexPair = tagsRegex.ElementAt(i).Split(new[] { '=' }, 2);
                     Regex checkRE = new Regex(tagRegexPair[1], RegexOptions.IgnoreCase);
                     if (checkRE.IsMatch(rawRes))
                     {

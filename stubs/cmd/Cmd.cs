@@ -1,5 +1,6 @@
 // Stand-in for the Windows command processor cmd.exe: runs the batch scripts the Neutro agent writes; any other line goes to /bin/sh.
-// Built-ins: @, echo [on|off], rem, setlocal (a no-op: each batch script runs in a process of its own), cd, set, set /p, pause,
+// Batch files are read in the OEM code page, as cmd reads them.
+// Built-ins: @, echo [on|off], rem, setlocal (a no-op: each batch script runs in a process of its own), cd [/d], set, set /p, pause,
 // call, ver, exit [/b] [code]. A .bat/.cmd file runs in this process; cmd, cmd.exe and %ComSpec% start this program again as a
 // child process. Redirections (> >> 2> 2>&1, NUL) move this process's own descriptors 1 and 2, as cmd moves its standard
 // handles, so the children inherit them. Between commands: & && ||. Expansion: %VAR% (names in any case, undefined is empty),
@@ -8,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -55,7 +57,7 @@ namespace MilaLia.Neutro.Stubs
 
         private static int RunBatch(string path)
         {
-            foreach (string text in File.ReadAllLines(path))
+            foreach (string text in File.ReadAllLines(path, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage)))
             {
                 if (batchDone)
                 {
@@ -156,7 +158,8 @@ namespace MilaLia.Neutro.Stubs
                     }
                     return 0;
                 case "cd":
-                    Directory.SetCurrentDirectory(rest.Replace("\"", "").Trim());
+                    // cd /d also changes the drive, which Linux has none of
+                    Directory.SetCurrentDirectory(Regex.Replace(rest, "^/d ", "", IgnoreCase).Replace("\"", "").Trim());
                     return 0;
                 case "set":
                     return Set(rest);

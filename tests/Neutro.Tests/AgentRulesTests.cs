@@ -75,6 +75,7 @@ namespace MilaLia.Neutro.Tests
                 Assert.True(Array.IndexOf(wrapper, "set GREETING=hi") < Array.IndexOf(wrapper, "set GREETING=hello"));
                 Assert.True(Array.IndexOf(wrapper, "pause > NUL 2> NUL") < Array.IndexOf(wrapper, "cmd.exe /d  /c \"/x/op.bat\""));
                 Assert.Equal("exit %ERRORLEVEL%", wrapper.Last());
+                Assert.Contains("cd /d \"" + task.WorkingDirPath + "\"", action);
                 Assert.Equal("echo %GREETING%", action[Array.IndexOf(action, "@echo on") + 1]);
                 Assert.Equal("exit %ERRORLEVEL%", action.Last());
             }
@@ -96,7 +97,7 @@ namespace MilaLia.Neutro.Tests
         public void ResourceTagsMatchEachTagOnceIgnoringCase()
         {
             string iniPath = Path.GetTempFileName();
-            File.WriteAllText(iniPath, "[CPU]\nx86=intel|amd\narm=aarch64\n[TAGS]\ntags= a, ,b \n");
+            File.WriteAllText(iniPath, "[CPU]\nx86=intel|amd\narm=aarch64\n[EQ]\nkv=a=b\n[TAGS]\ntags= a, ,b \n");
             try
             {
                 ResourceFile resourceFile = new ResourceFile(iniPath);
@@ -104,6 +105,7 @@ namespace MilaLia.Neutro.Tests
                 Assert.Equal(new[] { "x86" }, resourceFile.GetResourceTags("CPU", "Intel(R) Xeon(R)", "AMD EPYC"));
                 Assert.Empty(resourceFile.GetResourceTags("CPU", "SPARC"));
                 Assert.Empty(resourceFile.GetResourceTags("GPU", "NVIDIA"));
+                Assert.Empty(resourceFile.GetResourceTags("EQ", "a"));
                 Assert.Equal(new[] { "a", "b" }, new TagFile(iniPath).GetTags());
             }
             finally

@@ -197,6 +197,7 @@ namespace MilaLia.Neutro.Tests
 
             Assert.Equal("RUN", Exec(taskId, "getStatus").TaskOperationResponse.Result);
             Assert.Contains("hi bob", Exec(taskId, "greet", new NameValue { Name = "NAME", Value = "bob" }).TaskOperationResponse.Result);
+            Assert.Contains("hi café", Exec(taskId, "greet", new NameValue { Name = "NAME", Value = "café" }).TaskOperationResponse.Result);
             AssertError(ErrorType.EXCEPTION, Exec(taskId, "fail"));
             AssertError(ErrorType.TASKOPERATIONFAILED, Exec(taskId, "unknown"));
             AssertError(ErrorType.TASKINSTANCENOTFOUND, Exec("unknown", "getStatus"));

@@ -226,7 +226,7 @@ namespace MilaLia.Neutro.Agent.Node {
 				using (ManagementObjectSearcher mos = new ManagementObjectSearcher ("select * from Win32_PageFileUsage")) {
 					foreach (ManagementObject mo in mos.Get ()) {
 						using (mo) {
-							result = GetWmiItemLong (mo, "AllocatedBaseSize");
+							result += GetWmiItemLong (mo, "AllocatedBaseSize");
 						}
 					}
 				}
@@ -361,7 +361,7 @@ namespace MilaLia.Neutro.Agent.Node {
 							alloc = GetWmiItemLong (mo, "AllocatedBaseSize");
 							cu = GetWmiItemLong (mo, "CurrentUsage");
 							if (alloc > 0 && cu >= 0) {
-								result = alloc - cu;
+								result += alloc - cu;
 							} else {
 								logger.Error ("Unable to calculate available SWP: total was (" + alloc + ") and current was (" + cu + ").");
 								result = VALUE_NOT_FOUND_INT;
