@@ -140,6 +140,7 @@ namespace MilaLia.Neutro.Agent
 						Thread.CurrentThread.Name, counter);
 
 					Console.WriteLine ("Polling");
+					Context.Poller (pollItem, 0);
 					Console.WriteLine ("Polled");
 
 					if (!pollItem[0].CheckEvent(IOMultiPlex.POLLOUT)) {

@@ -159,6 +159,26 @@ namespace ZMQ
             return count;
         }
 
+        /// <summary>Waits until the socket of an item has one of the item's events, or the timeout (in microseconds; negative
+        /// waits for ever) passes, records the events for the items' CheckEvent and returns the number of items with events.</summary>
+        public static int Poller(PollItem[] items, long timeoutMicroseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (true)
+            {
+                int count = 0;
+                foreach (PollItem item in items)
+                {
+                    count += item.Poll() ? 1 : 0;
+                }
+                if (count > 0 || (timeoutMicroseconds >= 0 && watch.ElapsedMilliseconds * 1000 >= timeoutMicroseconds))
+                {
+                    return count;
+                }
+                Thread.Sleep(SLICE_MS);
+            }
+        }
+
         /// <summary>Ends whatever blocks on this context's sockets; the sockets stay to be disposed by their owners.</summary>
         public void Dispose()
         {
@@ -419,6 +439,7 @@ namespace ZMQ
     {
         private readonly Socket socket;
         private readonly IOMultiPlex events;
+        private IOMultiPlex revents;
 
         internal PollItem(Socket socket, IOMultiPlex events)
         {
@@ -426,21 +447,22 @@ namespace ZMQ
             this.events = events;
         }
 
-        /// <summary>Whether the event is one this item watches and is currently set on its socket.</summary>
+        /// <summary>Whether the last Context.Poller of this item found the event on its socket.</summary>
         public bool CheckEvent(IOMultiPlex revent)
         {
-            if ((events & revent) == 0)
-            {
-                return false;
-            }
+            return (revents & revent) != 0;
+        }
+
+        /// <summary>Records which of this item's events are set on its socket now; true when one is.</summary>
+        internal bool Poll()
+        {
+            socket.Context.CheckTerminated();
+            revents = 0;
             foreach (IOMultiPlex current in socket.Events)
             {
-                if ((current & revent) != 0)
-                {
-                    return true;
-                }
+                revents |= current & events;
             }
-            return false;
+            return revents != 0;
         }
     }
 

@@ -45,7 +45,6 @@ namespace MilaLia.Neutro.Agent.tests
             IntPtr srvPtr = IntPtr.Zero;
             string s_User, s_Domain, s_MachineIP, s_WinstationName, s_StartProgram;
             long logonTime = 0, idleTime = 0;
-            s_User = s_Domain = s_MachineIP = s_WinstationName = s_StartProgram = string.Empty;
             IntPtr sessionUserInfoPtr = IntPtr.Zero;
 
             Stopwatch stopwatch = Stopwatch.StartNew();  //  Timing test
@@ -63,6 +62,8 @@ namespace MilaLia.Neutro.Agent.tests
             {
                 for (int i = 0; i < iSessionCount; i++)
                 {
+                    s_User = s_Domain = s_MachineIP = s_WinstationName = s_StartProgram = string.Empty;
+                    logonTime = idleTime = 0;
                     WTSINFO WTSInfo = new WTSINFO();
                     WTS_CLIENT_ADDRESS oClientAddress = new WTS_CLIENT_ADDRESS();
                     WTS_CLIENT_DISPLAY oClientDisplay = new WTS_CLIENT_DISPLAY();
@@ -84,6 +85,7 @@ namespace MilaLia.Neutro.Agent.tests
                             oClientAddress.bAddress[3] + "." +
                             oClientAddress.bAddress[4] + "." +
                             oClientAddress.bAddress[5];
+                        WTSFreeMemory(srvPtr);
                     }
 
                     if (WTSQuerySessionInformation(pServer,
@@ -92,6 +94,7 @@ namespace MilaLia.Neutro.Agent.tests
                         out srvPtr, out byteCnt))
                     {
                         s_User = Marshal.PtrToStringAnsi(srvPtr);
+                        WTSFreeMemory(srvPtr);
                     }
 
                     if (WTSQuerySessionInformation(pServer,
@@ -100,6 +103,7 @@ namespace MilaLia.Neutro.Agent.tests
                         out srvPtr, out byteCnt))
                     {
                         s_Domain = Marshal.PtrToStringAnsi(srvPtr);
+                        WTSFreeMemory(srvPtr);
                     }
 
                     if (WTSQuerySessionInformation(pServer,
@@ -109,6 +113,7 @@ namespace MilaLia.Neutro.Agent.tests
                     {
                         oClientDisplay = (WTS_CLIENT_DISPLAY)Marshal.PtrToStructure(
                             srvPtr, oClientDisplay.GetType());
+                        WTSFreeMemory(srvPtr);
                     }
 
                     if (WTSQuerySessionInformation(pServer,
@@ -117,12 +122,14 @@ namespace MilaLia.Neutro.Agent.tests
                           out srvPtr, out byteCnt))
                     {
                         s_WinstationName = Marshal.PtrToStringAnsi(srvPtr);
+                        WTSFreeMemory(srvPtr);
                     }
 
                     if (WTSQuerySessionInformation(pServer, oSessionInfo.iSessionID,
                     WTS_INFO_CLASS.WTSApplicationName, out srvPtr, out byteCnt))
                     {
                         s_StartProgram = Marshal.PtrToStringAnsi(srvPtr);
+                        WTSFreeMemory(srvPtr);
                     }
 
                     if (WTSQuerySessionInformation(pServer,
@@ -131,6 +138,7 @@ namespace MilaLia.Neutro.Agent.tests
                           out srvPtr, out byteCnt))
                     {
                         logonTime = Marshal.ReadInt64(srvPtr);
+                        WTSFreeMemory(srvPtr);
                     }
 
 
@@ -140,6 +148,7 @@ namespace MilaLia.Neutro.Agent.tests
                           out srvPtr, out byteCnt))
                     {
                         idleTime = Marshal.ReadInt64(srvPtr);
+                        WTSFreeMemory(srvPtr);
                     }
 
                     if (WTSQuerySessionInformation(pServer,
@@ -155,13 +164,13 @@ namespace MilaLia.Neutro.Agent.tests
                     WINSTATIONINFORMATIONW info = new WINSTATIONINFORMATIONW();
                     int storage = 0;
 
-                    WinStationQueryInformation(
+                    bool stationInfoRead = WinStationQueryInformation(
                         pServer,
                         oSessionInfo.iSessionID,
                         (int)WINSTATIONINFOCLASS.WinStationInformation,
                         ref info,
                         Marshal.SizeOf( typeof( WINSTATIONINFORMATIONW ) ),
-                        ref storage );
+                        ref storage ) != 0;
 
                     if (!string.IsNullOrWhiteSpace(s_User))
                     {
@@ -180,13 +189,16 @@ namespace MilaLia.Neutro.Agent.tests
                         Console.WriteLine("WTSINFO last input time: " + DateTime.FromFileTime(WTSInfo.LastInputTime));
                         Console.WriteLine("WTSINFO Disconnect time: " + DateTime.FromFileTime(WTSInfo.DisconnectTime));
                         Console.WriteLine("WTSINFO Current time: " + DateTime.FromFileTime(WTSInfo.CurrentTime));
-                        Console.WriteLine( string.Concat( "WINSTATIONINFORMATIONW Session ID / WTS name: ", info.SessionId, "/", info.WinStationName ) );
-                        Console.WriteLine("WINSTATIONINFORMATIONW User name: " + info.Domain + "\\" + info.UserName);
-                        Console.WriteLine("WINSTATIONINFORMATIONW Logon time: " + DateTime.FromFileTime(info.LoginTime));
-                        Console.WriteLine("WINSTATIONINFORMATIONW Connect time: " + DateTime.FromFileTime(info.ConnectTime));
-                        Console.WriteLine("WINSTATIONINFORMATIONW Last input time: " + DateTime.FromFileTime(info.LastInputTime));
-                        Console.WriteLine("WINSTATIONINFORMATIONW Disconnect time: " + DateTime.FromFileTime(info.DisconnectTime));
-                        Console.WriteLine("WINSTATIONINFORMATIONW Current time: " + DateTime.FromFileTime(info.CurrentTime));
+                        if (stationInfoRead)
+                        {
+                            Console.WriteLine( string.Concat( "WINSTATIONINFORMATIONW Session ID / WTS name: ", info.SessionId, "/", info.WinStationName ) );
+                            Console.WriteLine("WINSTATIONINFORMATIONW User name: " + info.Domain + "\\" + info.UserName);
+                            Console.WriteLine("WINSTATIONINFORMATIONW Logon time: " + DateTime.FromFileTime(info.LoginTime));
+                            Console.WriteLine("WINSTATIONINFORMATIONW Connect time: " + DateTime.FromFileTime(info.ConnectTime));
+                            Console.WriteLine("WINSTATIONINFORMATIONW Last input time: " + DateTime.FromFileTime(info.LastInputTime));
+                            Console.WriteLine("WINSTATIONINFORMATIONW Disconnect time: " + DateTime.FromFileTime(info.DisconnectTime));
+                            Console.WriteLine("WINSTATIONINFORMATIONW Current time: " + DateTime.FromFileTime(info.CurrentTime));
+                        }
                         Console.WriteLine("Client Display Resolution: " + oClientDisplay.iHorizontalResolution + " x " + oClientDisplay.iVerticalResolution);
                         Console.WriteLine("Client Display Colour Depth: " + oClientDisplay.iColorDepth);
                         Console.WriteLine("Client Application Directory: " + s_WinstationName);

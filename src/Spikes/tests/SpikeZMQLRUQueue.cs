@@ -153,8 +153,9 @@ namespace MilaLia.Neutro.Agent.tests
                     ThreadStart workerDelagate = null;
                     for (int nWorker = 0; nWorker < 2; nWorker++)
                     {
-                        if (workerDelagate == null)
-                            workerDelagate = new ThreadStart(() => WorkerTask(ctx, nWorker));
+                        // a delegate for each worker, with an index of its own: the loop variable moves on
+                        int index = nWorker;
+                        workerDelagate = new ThreadStart(() => WorkerTask(ctx, index));
                         new Thread(workerDelagate).Start();
                     }
                     var thread = new Thread(() => LRUQueue(frontend, backend));
@@ -167,10 +168,8 @@ namespace MilaLia.Neutro.Agent.tests
                     ThreadStart start = null;
                     for (int nClient = 2; nClient < 10; ++nClient)
                     {
-                        if (start == null)
-                        {
-                            start = new ThreadStart(() => ClientTask("OK", nClient));
-                        }
+                        int index = nClient;
+                        start = new ThreadStart(() => ClientTask("OK", index));
                         new Thread(start).Start();
                         Thread.Sleep(250);
                     }
@@ -181,10 +180,8 @@ namespace MilaLia.Neutro.Agent.tests
                     ThreadStart start2 = null;
                     for (int nClient = 12; nClient < 20; ++nClient)
                     {
-                        if (start2 == null)
-                        {
-                            start2 = new ThreadStart(() => ClientTask("OK", nClient));
-                        }
+                        int index = nClient;
+                        start2 = new ThreadStart(() => ClientTask("OK", index));
                         new Thread(start2).Start();
                         Thread.Sleep(250);
                     }

@@ -171,7 +171,9 @@ namespace MilaLia.Neutro.Agent.tests
                     ThreadStart worker = null;
                     for( int nWorker = 0; nWorker < nbThreads; ++nWorker )
                     {
-                        if ( null == worker ) worker = ( ) => WorkerTask( ctx, nWorker );
+                        // a delegate for each worker, with an index of its own: the loop variable moves on
+                        int index = nWorker;
+                        worker = ( ) => WorkerTask( ctx, index );
                         new Thread( worker ).Start( );                       
                     }
 
@@ -185,7 +187,8 @@ namespace MilaLia.Neutro.Agent.tests
                     ThreadStart client = null;
                     for(var nClient = 2; nClient < 10; ++nClient)
                     {
-                        if ( null == client ) client = ( ) => ClientTask("OK", nClient);
+                        int index = nClient;
+                        client = ( ) => ClientTask("OK", index);
                         new Thread( client ).Start();
                         Thread.Sleep(250);
                     }
@@ -196,7 +199,8 @@ namespace MilaLia.Neutro.Agent.tests
                     client = null;
                     for(var nClient = 12; nClient < 20; ++nClient)
                     {
-                        if ( null == client ) client = ( ) => ClientTask("OK", nClient);
+                        int index = nClient;
+                        client = ( ) => ClientTask("OK", index);
                         new Thread( client ).Start();
                         Thread.Sleep(250);
                     }
